@@ -1,3 +1,4 @@
+using BepInEx.Configuration;
 using RoR2;
 using RoR2.UI;
 using System;

@@ -9,11 +9,176 @@ using RiskOfOptions.Options;
 using RiskOfOptions.OptionConfigs;
 using RoR2;
 using RoR2.Audio;
+using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 
 namespace HalJordanRoR2
 {
+    internal static class MyPluginInfo
+    {
+        internal const string PLUGIN_GUID = "HalJordanRoR2";
+        internal const string PLUGIN_NAME = "HalJordanRoR2";
+        internal const string PLUGIN_VERSION = "1.0.0";
+    }
+
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
+    [BepInDependency(R2API.ContentManagement.R2APIContentManager.PluginGUID)]
+    [BepInDependency(LanguageAPI.PluginGUID)]
+    [BepInDependency(PrefabAPI.PluginGUID)]
+    [BepInDependency(RiskOfOptionsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        internal static BepInEx.Logging.ManualLogSource ModLogger;
+        /// <summary>The shared Charge Ring utility; GreenLanternSurvivor.Register gives it this hero's icon and name.</summary>
+        internal static SkillDef RingChargeSkillDef;
+
+        private void Awake()
+        {
+            ModLogger = Logger;
+            RingConfig.Bind(Config);
+            string folder = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+            RingAudio.Initialize(folder);
+            RingChargeSkillDef = CreateRingChargeSkill();
+            // The ring's states run on the networked Body machine, so each must be registered.
+            ContentAddition.AddEntityState(typeof(RingFlightState), out _);
+            ContentAddition.AddEntityState(typeof(RingLaunchState), out _);
+            AssetBundle bundle = AssetBundle.LoadFromFile(System.IO.Path.Combine(folder, "greenlanternassets"));
+            if (bundle == null)
+            {
+                ModLogger.LogError("greenlanternassets was not found beside the plug-in; Green Lantern is not registered.");
+                return;
+            }
+            GreenLanternSurvivor.Register(bundle);
+            if (RiskOfOptionsCompat.Available) RiskOfOptionsCompat.Register(bundle.LoadAsset<Texture2D>("GreenLantern_Icon"));
+            HalAutoTest.StartIfRequested(gameObject);
+        }
+
+        private void Update()
+        {
+            RingAudio.Update();
+            GreenLanternTheme.Update();
+        }
+
+        private void OnGUI() => GreenLanternTheme.OnGUI();
+
+        private void OnDestroy()
+        {
+            GreenLanternTheme.Shutdown();
+            RingAudio.Shutdown();
+        }
+
+        private static SkillDef CreateRingChargeSkill()
+        {
+            var skillDef = ScriptableObject.CreateInstance<SkillDef>();
+            skillDef.name = "RingCharge";
+            skillDef.skillName = "RingCharge";
+            skillDef.skillNameToken = "RING_CHARGE_NAME";
+            skillDef.skillDescriptionToken = "RING_CHARGE_DESCRIPTION";
+            // The charge anchors the whole body, so it runs on the "Body" machine and is held, not repeated.
+            skillDef.activationState = ContentAddition.AddEntityState(typeof(RingChargeState), out _);
+            skillDef.activationStateMachineName = "Body";
+            skillDef.interruptPriority = InterruptPriority.Skill;
+            skillDef.baseMaxStock = 1;
+            skillDef.baseRechargeInterval = 0f;
+            skillDef.rechargeStock = 1;
+            skillDef.requiredStock = 1;
+            skillDef.stockToConsume = 1;
+            skillDef.mustKeyPress = true;
+            skillDef.isCombatSkill = false;
+            skillDef.canceledFromSprinting = false;
+            skillDef.cancelSprintingOnActivation = true;
+            if (!ContentAddition.AddSkillDef(skillDef))
+                throw new InvalidOperationException("R2API rejected the RingCharge SkillDef.");
+            LanguageAPI.Add(skillDef.skillDescriptionToken,
+                "Hold to summon the power battery: refill <style=cIsUtility>ring power</style> and heal while anchored. Release in the air to fly.");
+            return skillDef;
+        }
+
+        /// <summary>One default skin drawn from the model's own renderers.</summary>
+        internal static void ConfigureHalSkin(ModelSkinController controller, CharacterModel model, string name)
+        {
+            SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
+            skin.name = name + "Default";
+            skin.nameToken = name.ToUpperInvariant() + "_DEFAULT_SKIN_NAME";
+            skin.rootObject = model.gameObject;
+            skin.rendererInfos = model.baseRendererInfos;
+            controller.skins = new[] { skin };
+            LanguageAPI.Add(skin.nameToken, "Default");
+        }
+
+        /// <summary>The bundle's material on the game's standard shader, glowing at the given strength.</summary>
+        internal static Material ToHopooMaterial(Material source, float emission)
+        {
+            if (source == null) return null;
+            var material = new Material(source) { name = source.name };
+            material.shader = Shader.Find("Hopoo Games/Deferred/Standard");
+            material.SetColor("_Color", source.color);
+            material.SetTexture("_MainTex", source.mainTexture);
+            material.SetTexture("_EmTex", source.mainTexture);
+            material.SetColor("_EmColor", source.color);
+            material.SetFloat("_EmPower", emission);
+            return material;
+        }
+    }
+
+    /// <summary>
+    /// The charge's glow on Hal's hand: the ring lights when the charge begins, the whole hand once
+    /// the palm meets the ground, and both go out when it ends.
+    /// </summary>
+    internal sealed class LanternChargeFx : MonoBehaviour
+    {
+        private Light ringGlow;
+        private Light handGlow;
+
+        internal void Begin()
+        {
+            End();
+            ringGlow = Glow("Ring", 1.5f, 2f);
+        }
+
+        internal void Contact()
+        {
+            if (handGlow == null) handGlow = Glow("HandR", 3f, 4f);
+        }
+
+        internal void End()
+        {
+            if (ringGlow != null) Destroy(ringGlow.gameObject);
+            if (handGlow != null) Destroy(handGlow.gameObject);
+            ringGlow = handGlow = null;
+        }
+
+        private Light Glow(string childName, float range, float intensity)
+        {
+            ModelLocator modelLocator = GetComponent<ModelLocator>();
+            ChildLocator children = modelLocator != null && modelLocator.modelTransform != null
+                ? modelLocator.modelTransform.GetComponent<ChildLocator>() : null;
+            Transform anchor = children != null ? children.FindChild(childName) : null;
+            if (anchor == null) return null;
+            var holder = new GameObject("LanternChargeGlow");
+            holder.transform.SetParent(anchor, false);
+            return ConstructEffects.AddLight(holder, range, intensity);
+        }
+    }
+
+    /// <summary>
+    /// The skills' display names in the lettering font that the bundle may carry; without it the
+    /// names stay plain.
+    /// </summary>
+    internal static class LogoLettering
+    {
+        private static string fontName;
+
+        internal static void Load(AssetBundle bundle)
+        {
+            Font font = bundle != null ? bundle.LoadAsset<Font>("LogoLettering") : null;
+            fontName = font != null ? font.name : null;
+        }
+
+        internal static string Name(string text) => fontName == null ? text : $"<font=\"{fontName}\">{text}</font>";
+    }
+
     internal sealed class RingChargeState : BaseState
     {
         private RingPowerController ring;

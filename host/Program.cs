@@ -1,0 +1,26 @@
+// The example host: starts the game stand-in with the mod loaded and plays a script, as the
+// game and BepInEx would with a player at the keys.
+using System;
+using System.IO;
+using HalHost;
+using UnityEngine;
+
+string script = null, root = "game";
+bool riskOfOptions = true;
+for (int i = 0; i < args.Length; i++)
+{
+    if (args[i] == "--script") script = args[++i];
+    else if (args[i] == "--game") root = args[++i];
+    else if (args[i] == "--without-riskofoptions") riskOfOptions = false;
+}
+var game = new HostGame(root, Path.Combine(AppContext.BaseDirectory, "plugin"), riskOfOptions) { RealTime = true };
+if (script != null)
+{
+    foreach (string line in File.ReadAllLines(script))
+        if (!game.Command(line)) break;
+}
+else
+{
+    while (!Application.QuitRequested) game.Wait(1f);
+}
+return 0;
