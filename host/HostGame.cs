@@ -22,6 +22,8 @@ public sealed class HostGame
     private const string RiskOfOptionsGuid = "com.rune580.riskofoptions";
 
     public string Root { get; }
+    /// <summary>The survivor chosen in the lobby.</summary>
+    public string Survivor { get; set; } = "GreenLanternBody";
     public string PluginFolder { get; }
     public bool RealTime { get; set; }
     public TextWriter Out { get; set; } = System.Console.Out;
@@ -103,10 +105,41 @@ public sealed class HostGame
         switch (a[0])
         {
             case "wait": Wait(F(1)); break;
+            case "press" or "release" or "tap" or "hold" or "move" when Run.instance == null:
+                StartRun();
+                return Command(line);
             case "press": Input.SetKey(K(1), true); Frame(); break;
             case "release": Input.SetKey(K(1), false); Frame(); break;
             case "tap": Input.SetKey(K(1), true); Frame(); Frame(); Input.SetKey(K(1), false); Frame(); break;
             case "hold": Input.SetKey(K(1), true); Wait(F(2)); Input.SetKey(K(1), false); Frame(); break;
+            case "loadout":
+                EnterLobby();
+                BodyIndex bodyIndex = BodyCatalog.FindBodyIndex(Survivor);
+                for (int i = 1; i < a.Length; i++)
+                    LocalUserManager.GetFirstLocalUser().userProfile.loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, i - 1, uint.Parse(a[i]));
+                break;
+            case "lobby": EnterLobby(); break;
+            case "run": StartRun(); break;
+            case "aim":
+                StartRun();
+                var aim = new Vector3(F(1), F(2), F(3)).normalized;
+                CameraRigController rig = LocalUserManager.GetFirstLocalUser().cameraRigController;
+                rig.yaw = Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg;
+                rig.pitch = -Mathf.Asin(aim.y) * Mathf.Rad2Deg;
+                Frame();
+                break;
+            case "spawn":
+                CharacterBody player = StartRun();
+                CharacterMaster foe = new MasterSummon
+                {
+                    masterPrefab = MasterCatalog.FindMasterPrefab(a[1]),
+                    position = player.footPosition + new Vector3(F(2), F(3), F(4)),
+                    rotation = Quaternion.LookRotation(-new Vector3(F(2), 0f, F(4))),
+                    teamIndexOverride = TeamIndex.Monster,
+                }.Perform();
+                Frame();
+                Out.WriteLine($"spawned {foe.GetBody().name} at {foe.GetBody().footPosition}");
+                break;
             case "move":
                 Input.SetKey(KeyCode.D, F(1) > 0f); Input.SetKey(KeyCode.A, F(1) < 0f);
                 Input.SetKey(KeyCode.W, F(2) > 0f); Input.SetKey(KeyCode.S, F(2) < 0f);
@@ -119,6 +152,52 @@ public sealed class HostGame
         return !Application.QuitRequested;
     }
 
-    public string Status() =>
-        $"status t={Time.time:0.00} scene={UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}";
+    /// <summary>From the title to the lobby, with the survivor chosen as a player would choose it.</summary>
+    public void EnterLobby()
+    {
+        if (Scene() == "title")
+        {
+            RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"");
+            for (int i = 0; i < 600 && LocalUserManager.GetFirstLocalUser()?.currentNetworkUser == null; i++) Frame();
+        }
+        LocalUserManager.GetFirstLocalUser()?.currentNetworkUser?.CallCmdSetBodyPreference(BodyCatalog.FindBodyIndex(Survivor));
+        Frame();
+    }
+
+    /// <summary>The run with the lobby's choice, once the body has left its pod and stands on the ground.</summary>
+    public CharacterBody StartRun()
+    {
+        if (Run.instance == null)
+        {
+            EnterLobby();
+            PreGameController.instance.StartLaunch();
+        }
+        // The pod opens when its passenger presses a button after landing, so the player taps jump.
+        for (int i = 0; i < 3600 && !(Body() is { currentVehicle: null } b && b.characterMotor.isGrounded); i++)
+        {
+            Input.SetKey(KeyCode.Space, Body() is { currentVehicle: not null } && i % 30 == 0);
+            Frame();
+        }
+        Input.SetKey(KeyCode.Space, false);
+        return Body();
+    }
+
+    public static CharacterBody Body() => LocalUserManager.GetFirstLocalUser()?.cachedBody;
+    private static string Scene() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+
+    public string Status()
+    {
+        var text = new System.Text.StringBuilder($"status t={Time.time:0.00} scene={Scene()}");
+        CharacterBody body = Body();
+        if (body != null)
+        {
+            string states = string.Join(" ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
+            text.Append($" body={body.name} position={body.footPosition} velocity={body.characterMotor.velocity}" +
+                        $" health={body.healthComponent.health:0.0}/{body.healthComponent.fullHealth:0} {states}");
+        }
+        foreach (TeamComponent foe in TeamComponent.GetTeamMembers(TeamIndex.Monster))
+            if (foe.body != null)
+                text.Append($"\n  {foe.body.name} at {foe.body.footPosition} health={foe.body.healthComponent.health:0.0}/{foe.body.healthComponent.fullHealth:0}");
+        return text.ToString();
+    }
 }

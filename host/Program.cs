@@ -5,15 +5,16 @@ using System.IO;
 using HalHost;
 using UnityEngine;
 
-string script = null, root = "game";
+string script = null, root = "game", survivor = "GreenLanternBody";
 bool riskOfOptions = true;
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--script") script = args[++i];
     else if (args[i] == "--game") root = args[++i];
     else if (args[i] == "--without-riskofoptions") riskOfOptions = false;
+    else if (args[i] == "--survivor") survivor = args[++i];
 }
-var game = new HostGame(root, Path.Combine(AppContext.BaseDirectory, "plugin"), riskOfOptions) { RealTime = true };
+var game = new HostGame(root, Path.Combine(AppContext.BaseDirectory, "plugin"), riskOfOptions) { RealTime = true, Survivor = survivor };
 if (script != null)
 {
     foreach (string line in File.ReadAllLines(script))

@@ -111,7 +111,7 @@ namespace UnityEngine
                     if (reportOverlaps) hits.Add(new RaycastHit { collider = c, distance = 0f, point = Vector3.zero, normal = -dir });
                     continue;
                 }
-                if (!c.Sweep(o, d, radius, out float t) || t > maxDistance) continue;
+                if (!c.SweepLocal(o, d, radius, out float t) || t > maxDistance) continue;
                 Vector3 centre = o + d * Math.Max(t, 0f);
                 Vector3 n = c.Normal(centre);
                 hits.Add(new RaycastHit

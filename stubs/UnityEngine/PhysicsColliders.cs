@@ -29,7 +29,10 @@ namespace UnityEngine
         internal abstract Vector3 Closest(Vector3 p);
         internal abstract Vector3 Normal(Vector3 p);
         // First t >= 0 where a sphere of radius r moving from o along unit d touches the solid (o starts outside).
-        internal abstract bool Sweep(Vector3 o, Vector3 d, float r, out float t);
+        internal abstract bool SweepLocal(Vector3 o, Vector3 d, float r, out float t);
+        // The same in world space (for the game stand-in's hurtbox sweeps).
+        internal bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance)
+            => SweepLocal(ToLocal(origin), DirToLocal(direction.normalized), radius, out distance);
 
         internal static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float rad, out float t)
         {
@@ -84,7 +87,7 @@ namespace UnityEngine
         internal override float Distance(Vector3 p) => (p - C).magnitude - R;
         internal override Vector3 Closest(Vector3 p) => Distance(p) <= 0f ? p : C + (p - C).normalized * R;
         internal override Vector3 Normal(Vector3 p) => (p - C).normalized;
-        internal override bool Sweep(Vector3 o, Vector3 d, float r, out float t) => RaySphere(o, d, C, R + r, out t);
+        internal override bool SweepLocal(Vector3 o, Vector3 d, float r, out float t) => RaySphere(o, d, C, R + r, out t);
     }
 
     public class CapsuleCollider : Collider
@@ -114,7 +117,7 @@ namespace UnityEngine
             return (p - s).magnitude <= r ? p : s + (p - s).normalized * r;
         }
         internal override Vector3 Normal(Vector3 p) { Shape(out var a, out var b, out _); return (p - SegmentClosest(p, a, b)).normalized; }
-        internal override bool Sweep(Vector3 o, Vector3 d, float r, out float t) { Shape(out var a, out var b, out float rad); return RayCapsule(o, d, a, b, rad + r, out t); }
+        internal override bool SweepLocal(Vector3 o, Vector3 d, float r, out float t) { Shape(out var a, out var b, out float rad); return RayCapsule(o, d, a, b, rad + r, out t); }
     }
 
     public class BoxCollider : Collider
@@ -146,7 +149,7 @@ namespace UnityEngine
 
         // The swept sphere hits the box grown by r with rounded edges: slab test on the grown box, and
         // where that entry lies beyond an edge, the edges as capsules of radius r.
-        internal override bool Sweep(Vector3 o, Vector3 d, float r, out float t)
+        internal override bool SweepLocal(Vector3 o, Vector3 d, float r, out float t)
         {
             Vector3 h = H, q = o - C;
             t = 0f;
@@ -204,7 +207,7 @@ namespace UnityEngine
         internal override float Distance(Vector3 p) => p.y;
         internal override Vector3 Closest(Vector3 p) => p.y > 0f ? new Vector3(p.x, 0f, p.z) : p;
         internal override Vector3 Normal(Vector3 p) => Vector3.up;
-        internal override bool Sweep(Vector3 o, Vector3 d, float r, out float t)
+        internal override bool SweepLocal(Vector3 o, Vector3 d, float r, out float t)
         {
             t = d.y < 0f ? Math.Max((o.y - r) / -d.y, 0f) : 0f;
             return d.y < 0f;
