@@ -135,7 +135,7 @@ namespace HalJordanRoR2
             BodyIndex halIndex = BodyCatalog.FindBodyIndex("GreenLanternBody");
             Log($"voice packs: KyleChandler={RingAudio.HasVoicePack("KyleChandler")}, " +
                 $"Kyle Chandler option={GreenLanternSkills.VoiceKyle != null}, " +
-                $"select line={RingAudio.HasNamed("KyleChandler:Voice_Select")}");
+                $"select line={RingAudio.HasNamed("KyleChandler:Voice_Appear")}");
 
             // The player's saved loadout for Hal is changed for the test and put back when it ends.
             SetLoadout(user, halIndex, new uint[] { 1u, 2u, 0u, 1u, 0u, 1u });
@@ -607,6 +607,7 @@ namespace HalJordanRoR2
             currentSource = "counter";
             input.Move = Vector3.zero;
             input.Skill1 = true;
+            float pressedAt = Time.time;
             yield return new WaitForSeconds(0.12f);
             input.Skill1 = false;
             yield return new WaitForSeconds(0.2f);
@@ -616,7 +617,7 @@ namespace HalJordanRoR2
             // later.
             damageBySource.TryGetValue("counter", out float counter);
             Log($"counter: damage {counter:0}, " +
-                $"seconds since the dodge ended at the press={Time.time - dodge.LastDodgeEnded:0.00}");
+                $"seconds since the dodge ended at the press={pressedAt - dodge.LastDodgeEnded:0.00}");
 
             CleanEnemies(enemies);
             enemies = SpawnEnemies("LemurianMaster", 3, 9f);

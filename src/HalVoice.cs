@@ -50,8 +50,8 @@ namespace HalJordanRoR2
             {
                 // Stamps the time at the line's end, so the gap and cooldown run from when it
                 // finishes.
-                Say(group, Time.unscaledTime + RingAudio.NamedLength(group));
-                RingAudio.PlayNamed(group, RingConfig.VoiceVolume.Value);
+                RingAudio.PlayNamedVoice(group, RingConfig.VoiceVolume.Value, out float seconds);
+                Say(group, Time.unscaledTime + seconds);
                 if (HalAutoTest.Running)
                 {
                     Plugin.ModLogger.LogInfo($"HALTEST voice line {group}");

@@ -146,7 +146,9 @@ namespace HalJordanRoR2
             if (!Named.TryGetValue(group, out SoundPool pool) || pool.Count == 0 || Time.timeScale <= 0f) return -1;
             WaveMixer.Clip clip = pool.Next();
             seconds = clip.Seconds;
-            return WaveMixer.Play(clip, SfxVolume(volume), false);
+            // WaveMixer.Play gives 0 for a sound it dropped (mixer not ready), which played nothing.
+            int voice = WaveMixer.Play(clip, SfxVolume(volume), false);
+            return voice > 0 ? voice : -1;
         }
 
         /// <summary>

@@ -72,8 +72,9 @@ namespace HalJordanRoR2
                     .Where(r => r.name.StartsWith("GreenLanternAura")).ToArray();
                 lantern = model.GetComponentsInChildren<Transform>(true)
                     .FirstOrDefault(t => t.name == "GreenLanternBattery")?.gameObject;
+                // The Freeflow aura's arc light is FreeflowAura's to drive, so it is not dimmed here.
                 lights = model.GetComponentsInChildren<Light>(true)
-                    .Where(l => lantern == null || !l.transform.IsChildOf(lantern.transform)).ToArray();
+                    .Where(l => (lantern == null || !l.transform.IsChildOf(lantern.transform)) && l.name != "FreeflowLightningLight").ToArray();
                 lightIntensities = lights.Select(l => l.intensity).ToArray();
             }
             auraBlock = new MaterialPropertyBlock();

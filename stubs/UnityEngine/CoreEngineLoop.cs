@@ -85,8 +85,9 @@ namespace UnityEngine
                 Pass(m => m.Update);
                 RunCoroutines();
                 Pass(m => m.LateUpdate);
+                // OnGUI runs once per queued event (a mouse press or release first, then Repaint).
                 GUI.BeginFrame();
-                Pass(m => m.OnGUI);
+                do Pass(m => m.OnGUI); while (GUI.NextEvent());
                 EndOfFrame();
             }
             finally { inFrame = false; }
