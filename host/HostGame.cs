@@ -28,6 +28,13 @@ public sealed class HostGame
     public bool RealTime { get; set; }
     public TextWriter Out { get; set; } = System.Console.Out;
     private readonly BepInEx.Logging.ManualLogSource log = new("BepInEx");
+    /// <summary>Damage and deaths the game reported since the last `hits` command.</summary>
+    private static readonly List<string> Hits = new();
+    static HostGame()
+    {
+        GlobalEventManager.onServerDamageDealt += r => Hits.Add($"hit t={Time.time:0.00} {r.victimBody?.name} -{r.damageDealt:0.0}{(r.damageInfo.crit ? " crit" : "")} health={r.victim.health:0.0}");
+        GlobalEventManager.onCharacterDeathGlobal += r => Hits.Add($"died t={Time.time:0.00} {r.victimBody?.name}");
+    }
 
     public HostGame(string root, string pluginBuild, bool riskOfOptions = true)
     {
@@ -38,6 +45,7 @@ public sealed class HostGame
         foreach (string file in Directory.GetFiles(pluginBuild))
             File.Copy(file, Path.Combine(PluginFolder, Path.GetFileName(file)), true);
         EngineLoop.Reset();
+        Hits.Clear();
         Paths.SetRoot(Root);
         Chainloader.PluginInfos.Clear();
         RiskOfOptions.ModSettingsManager.Pages.Clear();
@@ -78,21 +86,24 @@ public sealed class HostGame
         }
     }
 
-    public void Frame() => EngineLoop.Frame(FrameTime);
+    private readonly System.Diagnostics.Stopwatch clock = new();
+    private double frameDue;
 
-    /// <summary>Runs frames for the given game time; in real time each frame waits for the wall clock.</summary>
+    /// <summary>One frame; in real time it waits for the wall clock (a lag of over 0.1 s is dropped, not caught up).</summary>
+    public void Frame()
+    {
+        EngineLoop.Frame(FrameTime);
+        if (!RealTime) return;
+        clock.Start();
+        frameDue = Math.Max(frameDue + FrameTime, clock.Elapsed.TotalSeconds - 0.1);
+        int ahead = (int)((frameDue - clock.Elapsed.TotalSeconds) * 1000);
+        if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+    }
+
+    /// <summary>Runs frames for the given game time.</summary>
     public void Wait(float seconds)
     {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        for (int i = 0, n = Mathf.Max(1, Mathf.RoundToInt(seconds / FrameTime)); i < n && !Application.QuitRequested; i++)
-        {
-            Frame();
-            if (RealTime)
-            {
-                int ahead = (int)((i + 1) * FrameTime * 1000f - clock.ElapsedMilliseconds);
-                if (ahead > 0) System.Threading.Thread.Sleep(ahead);
-            }
-        }
+        for (int i = 0, n = Mathf.Max(1, Mathf.RoundToInt(seconds / FrameTime)); i < n && !Application.QuitRequested; i++) Frame();
     }
 
     /// <summary>One script line; false once the game should stop.</summary>
@@ -137,6 +148,7 @@ public sealed class HostGame
                     rotation = Quaternion.LookRotation(-new Vector3(F(2), 0f, F(4))),
                     teamIndexOverride = TeamIndex.Monster,
                 }.Perform();
+                foreach (var ai in foe.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false; // it stands still
                 Frame();
                 Out.WriteLine($"spawned {foe.GetBody().name} at {foe.GetBody().footPosition}");
                 break;
@@ -144,8 +156,18 @@ public sealed class HostGame
                 Input.SetKey(KeyCode.D, F(1) > 0f); Input.SetKey(KeyCode.A, F(1) < 0f);
                 Input.SetKey(KeyCode.W, F(2) > 0f); Input.SetKey(KeyCode.S, F(2) < 0f);
                 break;
+            case "click": // a left click at screen point X Y, top-left origin as `hud` prints
+                Input.SetMousePosition(new Vector3(F(1), Screen.height - F(2), 0f));
+                Input.SetKey(KeyCode.Mouse0, true); Frame(); Input.SetKey(KeyCode.Mouse0, false); Frame();
+                break;
+            case "fight": foreach (var ai in UnityEngine.Object.FindObjectsOfType<RoR2.CharacterAI.BaseAI>()) ai.enabled = true; break; // foes chase and strike
             case "status": Out.WriteLine(Status()); break;
+            case "hits": foreach (string hit in Hits) Out.WriteLine(hit); Hits.Clear(); break;
             case "hud": foreach (GUI.Drawn draw in GUI.Recorded) Out.WriteLine("hud " + draw); break;
+            case "objects": // the scene's top-level objects whose name starts with the given text
+                foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith(a[1])))
+                    Out.WriteLine($"object {t.name} at {t.position}");
+                break;
             case "quit": Application.Quit(); break;
             default: Out.WriteLine($"unknown command: {line}"); break;
         }
@@ -192,12 +214,23 @@ public sealed class HostGame
         if (body != null)
         {
             string states = string.Join(" ", body.GetComponents<EntityStateMachine>().Select(m => $"{m.customName}={m.state?.GetType().Name}"));
+            SkillLocator s = body.skillLocator;
+            states += " stocks=" + string.Join(" ", new[] { s.primary, s.secondary, s.utility, s.special }.Select(g => $"{g?.skillDef?.skillName}:{g?.stock}"));
             text.Append($" body={body.name} position={body.footPosition} velocity={body.characterMotor.velocity}" +
-                        $" health={body.healthComponent.health:0.0}/{body.healthComponent.fullHealth:0} {states}");
+                        $" health={body.healthComponent.health:0.0}/{body.healthComponent.fullHealth:0} {states}{Marks(body)}");
         }
         foreach (TeamComponent foe in TeamComponent.GetTeamMembers(TeamIndex.Monster))
             if (foe.body != null)
-                text.Append($"\n  {foe.body.name} at {foe.body.footPosition} health={foe.body.healthComponent.health:0.0}/{foe.body.healthComponent.fullHealth:0}");
+                text.Append($"\n  {foe.body.name} at {foe.body.footPosition} health={foe.body.healthComponent.health:0.0}/{foe.body.healthComponent.fullHealth:0}{Marks(foe.body)}");
         return text.ToString();
+    }
+
+    /// <summary>A body's stun, buffs and its AI's target, as `status` shows them.</summary>
+    private static string Marks(CharacterBody b)
+    {
+        var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Where(i => b.HasBuff((BuffIndex)i)).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name).ToList();
+        GameObject target = b.master?.GetComponent<RoR2.CharacterAI.BaseAI>()?.currentEnemy.gameObject;
+        return (b.GetComponent<SetStateOnHurt>() is { isStunned: true } ? " stunned" : "") + (buffs.Count > 0 ? " buffs=" + string.Join(",", buffs) : "")
+            + (target != null ? $" target={target.name}@{target.transform.position}" : "");
     }
 }

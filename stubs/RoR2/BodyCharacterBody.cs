@@ -185,6 +185,7 @@ namespace RoR2
             float speed = baseMoveSpeed;
             if (HasBuff(RoR2Content.Buffs.Slow50)) speed *= 0.5f;
             if (HasBuff(RoR2Content.Buffs.Slow)) speed *= 0.6f;
+            if (HasBuff(RoR2Content.Buffs.LunarSecondaryRoot)) speed = 0f;
             if (sprinting) speed *= sprintingSpeedMultiplier;
             moveSpeed = speed;
             // Health grows along with its maximum (a level-up heals the difference).

@@ -30,7 +30,6 @@ namespace RoR2
         public bool isGrounded { get; private set; }
         public bool useGravity => gravityParameters.CheckShouldUseGravity() && !isFlying;
         public bool isFlying => flightParameters.CheckShouldBeFlying();
-        public Vector3 lastGroundedPosition { get; private set; }
 
         private List<WalkSpeedPenaltyModifier> penalties;
         public WalkSpeedPenaltyModifier AddWalkSpeedPenalty(float penalty)
@@ -106,7 +105,6 @@ namespace RoR2
                 to.y = ground + footOffset;
                 velocity.y = 0f;
                 isGrounded = true;
-                lastGroundedPosition = to;
                 if (!wasGrounded)
                 {
                     jumpCount = 0;

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's HealthComponent (health, shield, regen, armor, TakeDamage with its events, Heal, death, godMode).
+// Stand-in for RoR2's HealthComponent (health, shield, regen, armor, TakeDamage with its events, ignite and root, Heal, death, godMode).
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -85,6 +85,11 @@ namespace RoR2
 
             var report = new DamageReport(damageInfo, this, amount, combinedBefore);
             GetComponent<SetStateOnHurt>()?.OnTakeDamageServer(report);
+            if (health > 0f && body != null)
+            {
+                if (report.damageType.Has(DamageType.IgniteOnHit)) Burn.Ignite(body, damageInfo.attacker);
+                if (report.damageType.Has(DamageType.LunarSecondaryRootOnHit)) body.AddTimedBuff(RoR2Content.Buffs.LunarSecondaryRoot, 3f);
+            }
             GlobalEventManager.ServerDamageDealt(report);
             if (health <= 0f) Die(report);
         }

@@ -38,7 +38,6 @@ namespace RoR2
     public struct TeamMask
     {
         public byte a;
-        public static readonly TeamMask none = default;
         public static TeamMask all { get { var m = new TeamMask(); for (var t = TeamIndex.Neutral; t < TeamIndex.Count; t++) m.AddTeam(t); return m; } }
         public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;

@@ -27,7 +27,6 @@ namespace RoR2
         }
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < Count ? transformPairs[childIndex].transform : null;
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t != null ? t.gameObject : null; }
     }
 
     public class CharacterModel : MonoBehaviour
@@ -55,6 +54,8 @@ namespace RoR2
         private void Awake()
         {
             hidden = false;
+            darkened.Clear();
+            darkenedRenderers.Clear();
             if (autoPopulateLightInfos)
             {
                 var lights = GetComponentsInChildren<Light>();
@@ -63,14 +64,26 @@ namespace RoR2
             }
         }
 
-        // A cloaked or invisible body's renderers and lights go dark until it shows again.
+        // A cloaked or invisible body's renderers and lights go dark until it shows again (as they were).
+        private readonly List<Behaviour> darkened = new List<Behaviour>();
+        private readonly List<Renderer> darkenedRenderers = new List<Renderer>();
         private void LateUpdate()
         {
             bool hide = invisibilityCount > 0 || (body != null && body.hasCloakBuff);
             if (hide == hidden) return;
             hidden = hide;
-            foreach (var info in baseRendererInfos) if (info.renderer != null) info.renderer.enabled = !hide;
-            foreach (var info in baseLightInfos) if (info.light != null) info.light.enabled = !hide;
+            if (hide)
+            {
+                foreach (var info in baseRendererInfos)
+                    if (info.renderer != null && info.renderer.enabled) { info.renderer.enabled = false; darkenedRenderers.Add(info.renderer); }
+                foreach (var info in baseLightInfos)
+                    if (info.light != null && info.light.enabled) { info.light.enabled = false; darkened.Add(info.light); }
+                return;
+            }
+            foreach (var r in darkenedRenderers) if (r != null) r.enabled = true;
+            foreach (var l in darkened) if (l != null) l.enabled = true;
+            darkenedRenderers.Clear();
+            darkened.Clear();
         }
     }
 
@@ -115,7 +128,7 @@ namespace RoR2
             Collider c = collider;
             Vector3 d = direction.normalized;
             if ((ClosestPoint(origin) - origin).sqrMagnitude <= radius * radius) { distance = 0f; return true; }
-            if (c != null && c.enabled) return c.Sweep(c.ToLocal(origin), c.DirToLocal(d), radius, out distance);
+            if (c != null && c.enabled) return c.Sweep(origin, d, radius, out distance);
             float r = healthComponent != null && healthComponent.body != null ? healthComponent.body.radius : 0.5f;
             return Collider.RaySphere(origin, d, transform.position, r + radius, out distance);
         }

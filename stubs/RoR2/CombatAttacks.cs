@@ -86,6 +86,8 @@ namespace RoR2
             {
                 float f = Falloff(Mathf.Sqrt(h.distanceSqr));
                 Vector3 away = h.hitPosition - position;
+                // A centre inside the hurtbox pushes from the centre toward the hurtbox's middle.
+                if (away.sqrMagnitude <= 1e-8f) away = h.hurtBox.transform.position - position;
                 away = away.sqrMagnitude > 1e-8f ? away.normalized : Vector3.up;
                 h.hurtBox.healthComponent.TakeDamage(new DamageInfo
                 {
@@ -134,7 +136,7 @@ namespace RoR2
             return Quaternion.AngleAxis(angle, side) * dir;
         }
 
-        // Each bullet flies along its ray until the world stops it and hits the first hurtbox it touches.
+        // Each bullet flies along its ray until the stopper mask stops it, hitting the hurtboxes it touches on the way.
         public void Fire()
         {
             TeamComponent team = owner != null ? owner.GetComponent<TeamComponent>() : null;
@@ -146,21 +148,29 @@ namespace RoR2
                 float stop = maxDistance;
                 foreach (RaycastHit wall in Physics.RaycastAll(origin, dir, maxDistance, stopperMask, QueryTriggerInteraction.Ignore))
                     if (wall.distance < stop && (wall.collider == null || wall.collider.GetComponent<HurtBox>() == null)) stop = wall.distance;
-                HurtBox best = null;
-                float bestDistance = stop;
+                // The bodies along the ray before the wall, nearest first, one hit each; a body stops the bullet only
+                // when the stopper mask holds the bodies' layer, otherwise it pierces them all.
+                var hits = new List<(HurtBox hb, float t)>();
                 if (hitsBodies)
                     foreach (HurtBox hb in AttackRules.Targets(owner, ownerTeam, AttackerFiltering.NeverHitSelf))
-                        if (hb.Sweep(origin, dir, radius, out float t) && t <= bestDistance) { best = hb; bestDistance = t; }
-                Vector3 end = origin + dir * bestDistance;
-                if (hitEffectPrefab != null && (best != null || stop < maxDistance))
-                    Object.Destroy(Object.Instantiate(hitEffectPrefab, end, Quaternion.identity), 2f);
-                if (best == null) continue;
-                best.healthComponent.TakeDamage(new DamageInfo
+                        if (hb.Sweep(origin, dir, radius, out float t) && t <= stop) hits.Add((hb, t));
+                var struck = new HashSet<HealthComponent>();
+                bool pierce = (stopperMask.value & LayerIndex.entityPrecise.mask.value) == 0;
+                foreach (var (hb, t) in hits.OrderBy(h => h.t))
                 {
-                    attacker = owner, inflictor = weapon, damage = damage * Falloff(bestDistance), crit = isCrit, position = end,
-                    force = dir * force, procCoefficient = procCoefficient, damageType = damageType,
-                    damageColorIndex = damageColorIndex, procChainMask = procChainMask
-                });
+                    if (!struck.Add(hb.healthComponent)) continue;
+                    Vector3 at = origin + dir * t;
+                    if (hitEffectPrefab != null) Object.Destroy(Object.Instantiate(hitEffectPrefab, at, Quaternion.identity), 2f);
+                    hb.healthComponent.TakeDamage(new DamageInfo
+                    {
+                        attacker = owner, inflictor = weapon, damage = damage * Falloff(t), crit = isCrit, position = at,
+                        force = dir * force, procCoefficient = procCoefficient, damageType = damageType,
+                        damageColorIndex = damageColorIndex, procChainMask = procChainMask
+                    });
+                    if (!pierce) break;
+                }
+                if (hitEffectPrefab != null && struck.Count == 0 && stop < maxDistance)
+                    Object.Destroy(Object.Instantiate(hitEffectPrefab, origin + dir * stop, Quaternion.identity), 2f);
             }
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's damage records: DamageInfo, DamageType(+Combo), DamageColorIndex, DamageReport, ProcChainMask, GlobalEventManager, SetStateOnHurt.
+// Stand-in for RoR2's damage records: DamageInfo, DamageType(+Combo), DamageColorIndex, DamageReport, ProcChainMask, GlobalEventManager, the burn of igniting hits, SetStateOnHurt.
 using System;
 using UnityEngine;
 
@@ -15,7 +15,6 @@ namespace RoR2
     {
         public DamageType damageType;
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo { damageType = type };
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => a.damageType | b.damageType;
         public bool Has(DamageType type) => (damageType & type) == type && type != 0;
         public override string ToString() => damageType.ToString();
     }
@@ -80,6 +79,33 @@ namespace RoR2
         {
             onDeathProcServer?.Invoke(report);
             onCharacterDeathGlobal?.Invoke(report);
+        }
+    }
+
+    // The burn of an igniting hit: while the body is OnFire it takes a quarter of its igniter's damage every half second.
+    internal sealed class Burn : MonoBehaviour
+    {
+        private const float Tick = 0.5f, Duration = 3f, ShareOfDamage = 0.25f;
+        private GameObject attacker;
+        private float damage, next;
+
+        internal static void Ignite(CharacterBody body, GameObject attacker)
+        {
+            Burn burn = body.GetComponent<Burn>();
+            if (burn == null) { burn = body.gameObject.AddComponent<Burn>(); burn.next = Tick; }
+            CharacterBody from = attacker != null ? attacker.GetComponent<CharacterBody>() : null;
+            burn.attacker = attacker;
+            burn.damage = (from != null ? from.damage : 0f) * ShareOfDamage;
+            body.AddTimedBuff(RoR2Content.Buffs.OnFire, Duration);
+        }
+
+        private void FixedUpdate()
+        {
+            CharacterBody body = GetComponent<CharacterBody>();
+            if (body == null || !body.HasBuff(RoR2Content.Buffs.OnFire)) { Destroy(this); return; }
+            if ((next -= Time.fixedDeltaTime) > 0f) return;
+            next += Tick;
+            body.healthComponent.TakeDamage(new DamageInfo { attacker = attacker, damage = damage, position = body.corePosition, procCoefficient = 0f });
         }
     }
 

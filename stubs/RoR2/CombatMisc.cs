@@ -98,6 +98,9 @@ namespace RoR2
             public static readonly BuffDef Slow = Make("bdSlow", true);
             public static readonly BuffDef Slow50 = Make("bdSlow50", true);
             public static readonly BuffDef Cloak = Make("bdCloak", false);
+            // Set by igniting hits (the burn ticks while it lasts) and by rooting hits (no walking while it lasts).
+            public static readonly BuffDef OnFire = Make("bdOnFire", true);
+            public static readonly BuffDef LunarSecondaryRoot = Make("bdLunarSecondaryRoot", true);
         }
     }
 

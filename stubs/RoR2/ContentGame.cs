@@ -63,7 +63,9 @@ namespace RoR2
 
             EntityStateCatalog.Register(typeof(MonsterMelee));
             Master("LemurianMaster", Body("LemurianBody", "LEMURIAN_BODY_NAME", "Lemurian", "mdlLemurian", 80f, 11f, 8f, 0.8f, 2f, typeof(MonsterMelee)));
-            Master("GolemMaster", Body("GolemBody", "GOLEM_BODY_NAME", "Stone Golem", "mdlGolem", 480f, 20f, 6f, 1.4f, 4.5f, typeof(MonsterMelee)));
+            GameObject golem = Body("GolemBody", "GOLEM_BODY_NAME", "Stone Golem", "mdlGolem", 480f, 20f, 6f, 1.4f, 4.5f, typeof(MonsterMelee));
+            golem.GetComponent<CharacterMotor>().mass = 1000f; // stone: a shove moves it a tenth as far as a person
+            Master("GolemMaster", golem);
         }
 
         // A root that stays out of the scene (no messages, not found) until it is instantiated.

@@ -109,8 +109,10 @@ namespace UnityEngine
             public Rect rect;
             public Rect screenRect;
             public Color color;
+            public float rotation; // degrees clockwise on screen, from GUI.matrix
             public override string ToString() =>
-                $"{kind} \"{text ?? texture?.name}\" at ({screenRect.x:0},{screenRect.y:0}) {screenRect.width:0}x{screenRect.height:0} colour ({color.r:0.00}, {color.g:0.00}, {color.b:0.00}, {color.a:0.00})";
+                $"{kind} \"{text ?? (texture?.name is { Length: > 0 } n ? n : $"{texture?.width}x{texture?.height} texture")}\" at ({screenRect.x:0},{screenRect.y:0}) {screenRect.width:0}x{screenRect.height:0}" +
+                (Math.Abs(rotation) > 0.5f ? $" turned {rotation:0}" : "") + $" colour ({color.r:0.00}, {color.g:0.00}, {color.b:0.00}, {color.a:0.00})";
         }
 
         private static GUISkin defaultSkin;
@@ -179,7 +181,8 @@ namespace UnityEngine
                 float sx = m.m00 * x + m.m01 * y + m.m03, sy = m.m10 * x + m.m11 * y + m.m13;
                 minX = Math.Min(minX, sx); minY = Math.Min(minY, sy); maxX = Math.Max(maxX, sx); maxY = Math.Max(maxY, sy);
             }
-            Recorded.Add(new Drawn { kind = kind, text = text, texture = texture, rect = rect, color = c, screenRect = new Rect(minX, minY, maxX - minX, maxY - minY) });
+            Recorded.Add(new Drawn { kind = kind, text = text, texture = texture, rect = rect, color = c, screenRect = new Rect(minX, minY, maxX - minX, maxY - minY),
+                rotation = Mathf.Repeat(Mathf.Atan2(m.m10, m.m00) * Mathf.Rad2Deg + 0.5f, 360f) - 0.5f });
         }
     }
 }

@@ -121,8 +121,6 @@ static void *player(void *arg)
         if (!h) { pthread_cond_wait(&d->cond, &d->lock); continue; }
         if (fwrite(h->lpData, 1, h->dwBufferLength, d->wav) == h->dwBufferLength) d->data_bytes += h->dwBufferLength;
         write_wav_header(d);
-        double now = now_seconds();
-        if (d->clock < now) d->clock = now; /* after an underrun, playback restarts now */
         d->clock += (double)h->dwBufferLength / d->fmt.nAvgBytesPerSec;
         struct timespec until;
         abs_time(d->clock, &until);
@@ -172,6 +170,7 @@ int waveOutOpen(void **phwo, uint32_t deviceId, const WAVEFORMATEX *fmt, uintptr
     d->magic = DEVICE_MAGIC;
     d->fmt = *fmt;
     d->event = kind == CALLBACK_EVENT ? (void *)callback : NULL;
+    d->clock = now_seconds(); /* the output runs from the open; silence until the first buffer */
     write_wav_header(d);
     pthread_mutex_init(&d->lock, NULL);
     pthread_condattr_t attr;
@@ -218,6 +217,13 @@ int waveOutWrite(void *hwo, WAVEHDR *h, uint32_t size)
     if (h->dwFlags & WHDR_INQUEUE) { pthread_mutex_unlock(&d->lock); return WAVERR_STILLPLAYING; }
     h->dwFlags = (h->dwFlags & ~WHDR_DONE) | WHDR_INQUEUE;
     h->lpNext = NULL;
+    double now = now_seconds();
+    if (!d->head && d->clock < now) { /* the queue ran dry (or was reset): playback restarts now; the silence meanwhile goes to the file */
+        static const char zeros[4096];
+        for (uint32_t gap = d->clock > 0 ? (uint32_t)((now - d->clock) * d->fmt.nSamplesPerSec) * d->fmt.nBlockAlign : 0, n; gap > 0; gap -= n)
+            if (fwrite(zeros, 1, n = gap < sizeof zeros ? gap : sizeof zeros, d->wav) == n) d->data_bytes += n;
+        d->clock = now;
+    }
     if (d->tail) d->tail->lpNext = h; else d->head = h;
     d->tail = h;
     pthread_cond_broadcast(&d->cond);

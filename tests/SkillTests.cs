@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HalHost;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace HalJordanRoR2.Tests;
+
+public class SkillTests
+{
+    private static CharacterBody Player => HostGame.Body();
+    private static RingPowerController Ring => Player.GetComponent<RingPowerController>();
+
+    // Plays the commands and returns the damage the game reported meanwhile.
+    private static List<DamageReport> Play(HostGame game, params string[] commands)
+    {
+        var hits = new List<DamageReport>();
+        Action<DamageReport> add = hits.Add;
+        GlobalEventManager.onServerDamageDealt += add;
+        try { foreach (string command in commands) game.Command(command); }
+        finally { GlobalEventManager.onServerDamageDealt -= add; }
+        return hits;
+    }
+
+    private static HostGame Start(string loadout, params string[] spawns)
+    {
+        var game = TestGame.Start();
+        game.Command("loadout " + loadout);
+        foreach (string spawn in spawns) game.Command("spawn " + spawn);
+        game.Command("aim 0 0 1");
+        return game;
+    }
+
+    private static CharacterBody[] Foes => TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).ToArray();
+
+    private static bool Seen(string prefix) => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.parent == null && t.name.StartsWith(prefix));
+
+    [Fact]
+    public void CorpsArsenalStrikesWithTheCorpsConstructs()
+    {
+        var game = Start("1 0 0 0", "GolemMaster 0 0 6", "LemurianMaster 0 0 -8");
+        var hits = Play(game, "press Mouse0", "wait 0.45");
+        Assert.True(Seen("Construct_DC_LightFist"));
+        hits.AddRange(Play(game, "wait 1.5", "release Mouse0"));
+        Assert.True(hits.Count >= 4 && hits.All(h => h.victimBody.name.StartsWith("GolemBody")));
+        Assert.Equal(80f, Foes[1].healthComponent.health);
+    }
+
+    [Fact]
+    public void SecondaryAlternatesPierceShootAndBurst()
+    {
+        // Ring Beam: ten ticks a second through both Lemurians in line, about 6 power a second, over after 3 s.
+        var game = Start("0 1 0 0", "LemurianMaster 0 0 8", "LemurianMaster 0 0 14");
+        float power = Ring.Power;
+        var hits = Play(game, "press Mouse1", "wait 1.35");
+        Assert.Equal(20, hits.Count);
+        Assert.Equal(10, hits.Count(h => h.victim == Foes[1].healthComponent));
+        Assert.Equal(power - 6f - 1.35f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.2f);
+        game.Command("wait 2.1");
+        Assert.Equal("RingBeamFire", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
+        game.Command("wait 0.1");
+        Assert.Equal("Idle", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
+
+        // Construct Rifle: a shot each interval, each dealing its damage and paying its cost.
+        game = Start("0 2 0 0", "LemurianMaster 0 0 10");
+        power = Ring.Power;
+        hits = Play(game, "hold Mouse1 1.2");
+        Assert.Equal(5, hits.Count);
+        Assert.All(hits, h => Assert.Equal(Player.damage * RingConfig.RifleDamage.Value * (h.damageInfo.crit ? 2f : 1f), h.damageDealt, 0.01f));
+        Assert.Equal(power - 5 * RingConfig.RifleShotCost.Value - 1.2f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.05f);
+
+        // Grenade Launcher: the lobbed shell bursts on the ground by two Lemurians, the third is out of its radius.
+        game = Start("0 3 0 0", "LemurianMaster 0 0 31", "LemurianMaster 3 0 33", "LemurianMaster 0 0 44");
+        game.Command("aim 0 0.25 1");
+        hits = Play(game, "press Mouse1", "release Mouse1", "wait 1");
+        Assert.Equal(new[] { Foes[0], Foes[1] }, hits.Select(h => h.victimBody).OrderBy(b => b.footPosition.x));
+        Assert.Equal(2, Player.skillLocator.secondary.stock);
+    }
+
+    [Theory]
+    [InlineData(0, "0 0 4", "0 0 -10", "stunned")]          // Hammer Construct
+    [InlineData(1, "0 0 16", "10 0 16", "four shells")]     // Tank Barrage
+    [InlineData(2, "0 0 60", "15 0 20", "stunned")]         // Jet Strike, exploding at the end of its flight
+    [InlineData(3, "0 0 6", "8 0 4", "pushed")]             // Spike Wall
+    [InlineData(4, "0 0 10", "6 0 10", "rooted stunned")]   // Power Cage
+    [InlineData(6, "0 0 30", "-12 0 30", "invulnerable burning")] // Crash Course
+    public void SpecialsFormTheirConstructAndHitOnlyWhatTheyReach(int variant, string golem, string lemurian, string marks)
+    {
+        var game = Start($"0 0 0 {variant}", "GolemMaster " + golem, "LemurianMaster " + lemurian);
+        CharacterBody target = Foes[0];
+        float power = Ring.Power, z = target.footPosition.z;
+        var seen = new HashSet<string>();
+        var hits = Play(game, "tap R");
+        for (int i = 0; i < 300; i++)
+        {
+            hits.AddRange(Play(game, "wait 0.016"));
+            if (target.GetComponent<SetStateOnHurt>().isStunned) seen.Add("stunned");
+            if (target.HasBuff(RoR2Content.Buffs.LunarSecondaryRoot)) seen.Add("rooted");
+            if (target.HasBuff(RoR2Content.Buffs.OnFire)) seen.Add("burning");
+            if (Player.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) seen.Add("invulnerable");
+        }
+        if (target.footPosition.z - z > 2f) seen.Add("pushed");
+        if (hits.Count == 4) seen.Add("four shells");
+        Assert.Subset(seen, marks.Split(' ').ToHashSet());
+        Assert.All(hits, h => Assert.Same(target, h.victimBody));
+        Assert.Equal(power - RingConfig.SpecialCost.Value - 5f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.3f);
+    }
+
+    [Fact]
+    public void HeldSecondariesDoNothingWhenThePowerCannotPay()
+    {
+        foreach (string loadout in new[] { "0 1 0 0", "0 2 0 0" })
+        {
+            var game = Start(loadout, "LemurianMaster 0 0 8");
+            Ring.SpendPower(Ring.Power - 0.1f);
+            Assert.Empty(Play(game, "hold Mouse1 1"));
+            Assert.Equal("Idle", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
+        }
+    }
+}
