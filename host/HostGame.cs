@@ -131,6 +131,8 @@ public sealed class HostGame
                 break;
             case "lobby": EnterLobby(); break;
             case "run": StartRun(); break;
+            case "launch": EnterLobby(); PreGameController.instance?.StartLaunch(); Frame(); break; // the lobby's ready: the pod drops, nothing waits for it
+            case "shield": StartRun().healthComponent.shield = F(1); Frame(); break; // shield on the body, as a shield item would give
             case "aim":
                 StartRun();
                 var aim = new Vector3(F(1), F(2), F(3)).normalized;
@@ -160,6 +162,7 @@ public sealed class HostGame
                 Input.SetMousePosition(new Vector3(F(1), Screen.height - F(2), 0f));
                 Input.SetKey(KeyCode.Mouse0, true); Frame(); Input.SetKey(KeyCode.Mouse0, false); Frame();
                 break;
+            case "point": Input.SetMousePosition(new Vector3(F(1), Screen.height - F(2), 0f)); Frame(); break; // the pointer over X Y (hover)
             case "fight": foreach (var ai in UnityEngine.Object.FindObjectsOfType<RoR2.CharacterAI.BaseAI>()) ai.enabled = true; break; // foes chase and strike
             case "status": Out.WriteLine(Status()); break;
             case "hits": foreach (string hit in Hits) Out.WriteLine(hit); Hits.Clear(); break;

@@ -6,15 +6,16 @@ using HalHost;
 using UnityEngine;
 
 string script = null, root = "game", survivor = "GreenLanternBody";
-bool riskOfOptions = true;
+bool riskOfOptions = true, fast = false;
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--script") script = args[++i];
     else if (args[i] == "--game") root = args[++i];
     else if (args[i] == "--without-riskofoptions") riskOfOptions = false;
     else if (args[i] == "--survivor") survivor = args[++i];
+    else if (args[i] == "--fast") fast = true; // frames as fast as they compute, not paced to the wall clock
 }
-var game = new HostGame(root, Path.Combine(AppContext.BaseDirectory, "plugin"), riskOfOptions) { RealTime = true, Survivor = survivor };
+var game = new HostGame(root, Path.Combine(AppContext.BaseDirectory, "plugin"), riskOfOptions) { RealTime = !fast, Survivor = survivor };
 if (script != null)
 {
     foreach (string line in File.ReadAllLines(script))

@@ -676,7 +676,10 @@ namespace HalJordanRoR2
             damageBySource.TryGetValue("stance", out float stance);
             Log($"stance: damage {stance:0}");
 
-            // Secondary, held for two seconds at the nearest enemy.
+            // Secondary, held for two seconds at the nearest enemy of a fresh group: the golem does not outlive the stance test.
+            CleanEnemies(enemies);
+            enemies = SpawnEnemies("LemurianMaster", 4, 11f);
+            yield return new WaitForSeconds(1.2f);
             Refill();
             currentSource = "rifle";
             input.Aim = AimAtNearest();

@@ -105,9 +105,9 @@ namespace HalJordanRoR2
                     // A fresh fight: the first combo after a quiet spell.
                     HalVoice.Play("Voice_Aggro", 0.6f, 25f);
                 }
-                // Any combo keeps the fight going, so Aggro needs 20 quiet seconds before it fires
-                // again.
-                if (combo > 0)
+                // A combo's end stamps the fight (stamping while it runs would hide the quiet spell
+                // before it), so Aggro needs 20 quiet seconds before it fires again.
+                if (combo == 0 && lastCombo > 0)
                 {
                     lastCombat = Time.time;
                 }

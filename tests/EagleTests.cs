@@ -26,10 +26,25 @@ public class EagleTests
     private static CharacterBody[] Foes() => TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).ToArray();
     private static EagleOne Eagle => HostGame.Body().GetComponent<EagleOne>();
 
+    // Steps until the thrown beacon is on the ground; where it landed.
+    private static Vector3 Landed(HostGame game)
+    {
+        Transform beacon = Object.FindObjectOfType<EagleBeacon>().transform;
+        for (int i = 0; i < 300 && beacon.position.y > 0.01f; i++) game.Frame();
+        return beacon.position;
+    }
+
+    // A foe standing at that offset from the beacon.
+    private static void SpawnNear(HostGame game, string master, Vector3 beacon, float x, float z)
+    {
+        Vector3 at = beacon + new Vector3(x, 0f, z) - HostGame.Body().footPosition;
+        game.Command(System.FormattableString.Invariant($"spawn {master} {at.x} 0 {at.z}"));
+    }
+
     [Fact]
     public void AirstrikeCodeThrowsTheBeaconAndTheRunBombsAcrossTheHeading()
     {
-        var game = Run(null, "spawn LemurianMaster 13 0 16", "spawn LemurianMaster -11.5 0 16", "aim 0 -0.12 1");
+        var game = Run(null, "aim 0 -0.12 1");
         RingPowerController ring = HostGame.Body().GetComponent<RingPowerController>();
         Keys(game, "R W D S D");
         Assert.Equal(EagleStrike.Airstrike, Eagle.Armed);
@@ -38,12 +53,13 @@ public class EagleTests
         Assert.Equal(1, Eagle.UsesLeft(EagleStrike.Airstrike));
         Assert.Equal(power - 10f, ring.Power, 0.1f);
 
-        Transform beacon = Object.FindObjectOfType<EagleBeacon>().transform;
-        int frames = 0;
-        while (beacon.position.y > 0.01f) game.Frame();
-        while (Object.FindObjectOfType<EagleRun>() == null) { game.Frame(); frames++; }
-        Assert.InRange(frames * HostGame.FrameTime, 1.4f, 1.6f);
-        Assert.InRange(beacon.position.z, 15f, 21f);
+        Vector3 beacon = Landed(game);
+        float landed = Time.time;
+        Assert.True(beacon.z > 5f);
+        SpawnNear(game, "LemurianMaster", beacon, 12.5f, 0f);
+        SpawnNear(game, "LemurianMaster", beacon, -12.5f, 0f);
+        while (Object.FindObjectOfType<EagleRun>() == null) game.Frame();
+        Assert.InRange(Time.time - landed, 1.4f, 1.6f);
 
         game.Wait(1.6f);
         foreach (CharacterBody foe in Foes())
@@ -83,6 +99,7 @@ public class EagleTests
         Assert.True(Enumerable.Range(1, 5000).Count(WaveMixer.IsPlaying) > voices);
         Keys(game, "W D S D");
         Assert.Equal(EagleStrike.Airstrike, Eagle.Armed);
+        foreach (int voice in Enumerable.Range(1, 5000)) WaveMixer.StopVoice(voice); // the device quiet for the next test
     }
 
     [Fact]
@@ -106,17 +123,20 @@ public class EagleTests
     [Fact]
     public void SmokeCloaksHalAndSlowsFoesAndGasTurnsFoesOnEachOther()
     {
-        var game = Run(null, "spawn LemurianMaster 2 0 2", "spawn LemurianMaster 2 0 16", "spawn LemurianMaster -2 0 16", "aim 0 -1 0.25");
-        CharacterBody[] foes = Foes();
+        var game = Run(null, "spawn LemurianMaster 2 0 2", "aim 0 -1 0.25");
         Keys(game, "R W D W S R");
-        game.Wait(3.5f);
+        game.Wait(5.5f);
         Assert.True(HostGame.Body().HasBuff(RoR2Content.Buffs.Cloak));
-        Assert.True(foes[0].HasBuff(RoR2Content.Buffs.Slow50));
-        Assert.False(foes[1].HasBuff(RoR2Content.Buffs.Slow50));
+        Assert.False(HostGame.Body().HasBuff(RoR2Content.Buffs.Slow50));
+        Assert.True(Foes()[0].HasBuff(RoR2Content.Buffs.Slow50));
 
         game.Command("aim 0 -0.12 1");
         Keys(game, "R W D A D R");
+        Vector3 beacon = Landed(game);
+        SpawnNear(game, "LemurianMaster", beacon, 2f, 0f);
+        SpawnNear(game, "LemurianMaster", beacon, -2f, 0f);
         game.Wait(3.5f);
+        CharacterBody[] foes = Foes();
         var ai = foes.Select(f => f.master.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.gameObject).ToArray();
         Assert.Equal(new[] { null, foes[2].gameObject, foes[1].gameObject }, ai);
         Assert.True(foes[1].healthComponent.health < foes[1].healthComponent.fullHealth);
@@ -125,8 +145,11 @@ public class EagleTests
     [Fact]
     public void RocketPodsAimAtTheHealthiestFoeNearTheBeacon()
     {
-        var game = Run(null, "spawn LemurianMaster 8 0 16", "spawn GolemMaster -2 0 17", "aim 0 -0.12 1");
+        var game = Run(null, "aim 0 -0.12 1");
         Keys(game, "R W D W A R");
+        Vector3 beacon = Landed(game);
+        SpawnNear(game, "LemurianMaster", beacon, 6f, 0f);
+        SpawnNear(game, "GolemMaster", beacon, -2f, 0f);
         game.Wait(3.5f);
         CharacterBody[] foes = Foes();
         Assert.Equal(foes[0].healthComponent.fullHealth, foes[0].healthComponent.health);

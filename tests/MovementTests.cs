@@ -55,8 +55,7 @@ public class MovementTests
         Assert.True(Vector3.Distance(at, Body.footPosition) < 0.01f);
         game.Command("release LeftShift");
         game.Wait(0.1f);
-        Assert.True(InMain);
-        Assert.False(Ring.IsCharging);
+        Assert.True(InMain && !Ring.IsCharging);
 
         game.Command("tap Space");
         game.Wait(0.3f);
@@ -137,9 +136,9 @@ public class MovementTests
             game.Command("move 0 0");
             Assert.Equal(d.kind, Assert.IsType<HalDodgeState>(State("Dodge")).Kind);
             Assert.InRange(power - Ring.Power, 4f, 4.1f);
-            // A foe's hit in the invulnerable part does no damage.
+            // A hit in the invulnerable part does no damage; the same hit after the dodges does (below).
             float health = Body.healthComponent.health;
-            Body.healthComponent.TakeDamage(new DamageInfo { damage = 30f, attacker = Body.gameObject, position = Body.corePosition });
+            Body.healthComponent.TakeDamage(new DamageInfo { damage = 30f, position = Body.corePosition });
             Assert.Equal(health, Body.healthComponent.health);
             game.Wait(1f);
             Vector3 moved = Body.footPosition - from;

@@ -53,14 +53,16 @@ public class SkillTests
     {
         // Ring Beam: ten ticks a second through both Lemurians in line, about 6 power a second, over after 3 s.
         var game = Start("0 1 0 0", "LemurianMaster 0 0 8", "LemurianMaster 0 0 14");
+        game.Command("press Mouse1");
+        game.Command("wait 0.5");
         float power = Ring.Power;
-        var hits = Play(game, "press Mouse1", "wait 1.35");
+        var hits = Play(game, "wait 1");
         Assert.Equal(20, hits.Count);
         Assert.Equal(10, hits.Count(h => h.victim == Foes[1].healthComponent));
-        Assert.Equal(power - 6f - 1.35f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.2f);
-        game.Command("wait 2.1");
+        Assert.Equal(power - 6f - RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.15f);
+        game.Command("wait 1.75");
         Assert.Equal("RingBeamFire", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
-        game.Command("wait 0.1");
+        game.Command("wait 0.2");
         Assert.Equal("Idle", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
 
         // Construct Rifle: a shot each interval, each dealing its damage and paying its cost.
@@ -80,13 +82,13 @@ public class SkillTests
     }
 
     [Theory]
-    [InlineData(0, "0 0 4", "0 0 -10", "stunned")]          // Hammer Construct
-    [InlineData(1, "0 0 16", "10 0 16", "four shells")]     // Tank Barrage
-    [InlineData(2, "0 0 60", "15 0 20", "stunned")]         // Jet Strike, exploding at the end of its flight
-    [InlineData(3, "0 0 6", "8 0 4", "pushed")]             // Spike Wall
-    [InlineData(4, "0 0 10", "6 0 10", "rooted stunned")]   // Power Cage
-    [InlineData(6, "0 0 30", "-12 0 30", "invulnerable burning")] // Crash Course
-    public void SpecialsFormTheirConstructAndHitOnlyWhatTheyReach(int variant, string golem, string lemurian, string marks)
+    [InlineData(0, "Construct_Hammer", "0 0 4", "0 0 -10", "stunned")] // Hammer Construct
+    [InlineData(1, "Construct_DC_Tank", "0 0 16", "10 0 16", "4shells")] // Tank Barrage
+    [InlineData(2, "Construct_DC_Jet", "0 0 60", "15 0 20", "stunned")] // Jet Strike, exploding at the end of its flight
+    [InlineData(3, "Construct_DC_SpikeWall", "0 0 6", "8 0 4", "pushed")] // Spike Wall
+    [InlineData(4, "Construct_DC_Cage", "0 0 10", "6 0 10", "rooted stunned")] // Power Cage
+    [InlineData(6, "Construct_Car", "0 0 30", "-12 0 30", "invulnerable burning")] // Crash Course
+    public void SpecialsFormTheirConstructAndHitOnlyWhatTheyReach(int variant, string construct, string golem, string lemurian, string marks)
     {
         var game = Start($"0 0 0 {variant}", "GolemMaster " + golem, "LemurianMaster " + lemurian);
         CharacterBody target = Foes[0];
@@ -100,10 +102,11 @@ public class SkillTests
             if (target.HasBuff(RoR2Content.Buffs.LunarSecondaryRoot)) seen.Add("rooted");
             if (target.HasBuff(RoR2Content.Buffs.OnFire)) seen.Add("burning");
             if (Player.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) seen.Add("invulnerable");
+            if (Seen(construct)) seen.Add("formed");
         }
         if (target.footPosition.z - z > 2f) seen.Add("pushed");
-        if (hits.Count == 4) seen.Add("four shells");
-        Assert.Subset(seen, marks.Split(' ').ToHashSet());
+        if (hits.Count == 4) seen.Add("4shells");
+        Assert.Subset(seen, marks.Split(' ').Append("formed").ToHashSet());
         Assert.All(hits, h => Assert.Same(target, h.victimBody));
         Assert.Equal(power - RingConfig.SpecialCost.Value - 5f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.3f);
     }

@@ -67,8 +67,21 @@ namespace RoR2
         // A cloaked or invisible body's renderers and lights go dark until it shows again (as they were).
         private readonly List<Behaviour> darkened = new List<Behaviour>();
         private readonly List<Renderer> darkenedRenderers = new List<Renderer>();
+        // The overlay laid over the renderers while the body has shield (the game content builds it).
+        internal static Material energyShieldMaterial;
+        private bool shielded;
+
         private void LateUpdate()
         {
+            // On a change, each renderer that takes overlays gets its own material followed by the overlay.
+            bool shield = body != null && body.healthComponent != null && body.healthComponent.shield > 0f && energyShieldMaterial != null;
+            if (shield != shielded)
+            {
+                shielded = shield;
+                foreach (var info in baseRendererInfos)
+                    if (info.renderer != null && !info.ignoreOverlays)
+                        info.renderer.sharedMaterials = shield ? new[] { info.renderer.sharedMaterial, energyShieldMaterial } : new[] { info.renderer.sharedMaterial };
+            }
             bool hide = invisibilityCount > 0 || (body != null && body.hasCloakBuff);
             if (hide == hidden) return;
             hidden = hide;
@@ -147,17 +160,26 @@ namespace RoR2
         public GameObject rootObject;
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
 
-        // Puts the skin's materials on its renderers.
+        // Puts the skin's materials on the given model's own renderers: each found by its path under rootObject.
         public void Apply(GameObject modelObject)
         {
-            var model = modelObject != null ? modelObject.GetComponent<CharacterModel>() : null;
-            if (model != null) model.baseRendererInfos = (CharacterModel.RendererInfo[])rendererInfos.Clone();
-            foreach (var info in rendererInfos)
+            var infos = (CharacterModel.RendererInfo[])rendererInfos.Clone();
+            for (int i = 0; i < infos.Length; i++)
             {
-                if (info.renderer == null) continue;
-                info.renderer.sharedMaterial = info.defaultMaterial;
-                info.renderer.shadowCastingMode = info.defaultShadowCastingMode;
+                Renderer r = infos[i].renderer;
+                if (r != null && rootObject != null && modelObject != null && r.transform.IsChildOf(rootObject.transform))
+                {
+                    string path = null;
+                    for (Transform t = r.transform; t != rootObject.transform; t = t.parent) path = path == null ? t.name : t.name + "/" + path;
+                    Transform found = path == null ? modelObject.transform : modelObject.transform.Find(path);
+                    r = infos[i].renderer = found != null ? (Renderer)found.GetComponent(r.GetType()) : null;
+                }
+                if (r == null) continue;
+                r.sharedMaterial = infos[i].defaultMaterial;
+                r.shadowCastingMode = infos[i].defaultShadowCastingMode;
             }
+            var model = modelObject != null ? modelObject.GetComponent<CharacterModel>() : null;
+            if (model != null) model.baseRendererInfos = infos;
         }
     }
 

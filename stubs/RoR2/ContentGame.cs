@@ -25,6 +25,7 @@ namespace RoR2
             Addressables.Register("RoR2/Base/Common/VFX/matGenericTrail.mat", RemapMaterial("matGenericTrail", new Color(1f, 1f, 1f, 0.8f)));
             Addressables.Register("RoR2/Base/Common/VFX/matGenericFire.mat", RemapMaterial("matGenericFire", new Color(1f, 0.6f, 0.2f, 1f)));
             Addressables.Register("RoR2/Base/Common/VFX/matLightningLongBlue.mat", RemapMaterial("matLightningLongBlue", new Color(0.3f, 0.6f, 1f, 1f)));
+            CharacterModel.energyShieldMaterial = RemapMaterial("matEnergyShield", new Color(0.3f, 0.6f, 1f, 0.8f));
             Addressables.Register("RoR2/Base/Croco/CrocoDisplaySpawnEffect.prefab", CrocoDisplaySpawnEffect());
             Addressables.Register("RoR2/Base/Bandit2/Bandit2SmokeBomb.prefab", SmokeBomb());
             GameObject laser = TitanLaser();

@@ -130,8 +130,28 @@ namespace UnityEngine
         private float last;
         private LayerState[] layers;
         private float[] values;
+        [NonSerialized] private List<(Transform bone, Vector3 position, Quaternion rotation)> pose;
 
         public AnimatorCullingMode cullingMode { get; set; }
+
+        // The engine writes each playing animator's pose between Update and LateUpdate, so what
+        // scripts add to the bones in LateUpdate lasts one frame. The placeholder controllers carry
+        // no curves: the pose written is the bones' local pose when the animator first played.
+        internal static void WritePoses()
+        {
+            foreach (Animator a in EngineLoop.SceneComponents<Animator>())
+            {
+                if (!a.enabled || a.controller == null) continue;
+                if (a.pose == null)
+                {
+                    a.pose = new List<(Transform, Vector3, Quaternion)>();
+                    foreach (Transform t in a.GetComponentsInChildren<Transform>(true))
+                        if (t != a.transform) a.pose.Add((t, t.localPosition, t.localRotation));
+                }
+                foreach (var (bone, position, rotation) in a.pose)
+                    if (bone != null && bone.IsChildOf(a.transform)) { bone.localPosition = position; bone.localRotation = rotation; }
+            }
+        }
 
         public RuntimeAnimatorController runtimeAnimatorController
         {

@@ -84,6 +84,7 @@ namespace UnityEngine
                 RunStarts();
                 Pass(m => m.Update);
                 RunCoroutines();
+                Animator.WritePoses();
                 Pass(m => m.LateUpdate);
                 // OnGUI runs once per queued event (a mouse press or release first, then Repaint).
                 GUI.BeginFrame();

@@ -4,11 +4,12 @@ using UnityEngine;
 
 namespace EntityStates.SurvivorPod
 {
-    // Falls straight down at descentSpeed until it meets the world below it.
+    // Falls straight down at descentSpeed, frame by frame (the pod is animated, not simulated), until it meets the world below it.
     public class Descent : EntityState
     {
         public static float descentSpeed = 30f;
         private float groundY;
+        private bool landed;
 
         public override void OnEnter()
         {
@@ -22,14 +23,15 @@ namespace EntityStates.SurvivorPod
             if (float.IsNegativeInfinity(groundY)) groundY = 0f;
         }
 
-        public override void FixedUpdate()
+        public override void Update()
         {
-            base.FixedUpdate();
+            base.Update();
             Vector3 p = transform.position;
-            p.y = Mathf.Max(groundY, p.y - descentSpeed * GetDeltaTime());
+            p.y = Mathf.Max(groundY, p.y - descentSpeed * Time.deltaTime);
             transform.position = p;
-            if (p.y <= groundY && isAuthority)
+            if (p.y <= groundY && isAuthority && !landed)
             {
+                landed = true;
                 Util.PlaySound("Play_UI_podImpact", gameObject);
                 outer.SetNextState(new Landed());
             }
