@@ -77,8 +77,7 @@ public class PresentationTests
     public void GreenPodFallsFoggingLandsReleasesAndTheGamesPodWhenOff()
     {
         var game = TestGame.Start();
-        game.Command("lobby");
-        PreGameController.instance.StartLaunch();
+        game.Command("launch");
         game.Wait(0.5f);
         SurvivorPodController pod = Object.FindObjectOfType<SurvivorPodController>();
         Assert.Equal("GreenLanternPod(Clone)", pod.name);
@@ -125,7 +124,7 @@ public class PresentationTests
         while (freeflow.Combo < 1) game.Frame();
         game.Wait(0.1f);
         Assert.Equal(0, flames.particleCount);
-        while (freeflow.Combo < 3) game.Frame();
+        while (freeflow.Combo < 2) game.Frame();
         game.Wait(0.2f);
         Assert.True(flames.particleCount > 0);
         Assert.Equal(0f, arcLight.intensity);
@@ -139,8 +138,7 @@ public class PresentationTests
         Assert.Equal(0, flames.particleCount);
 
         Renderer suit = Part(Model, "GreenLanternBody").GetComponent<Renderer>();
-        Body.healthComponent.shield = 30f;
-        game.Frame();
+        game.Command("shield 30");
         Assert.Equal(new[] { "matGreenLanternSuit", "matEnergyShieldGreen" }, suit.sharedMaterials.Select(m => m.name.Replace("(Hopoo)", "")));
         Body.healthComponent.TakeDamage(new DamageInfo { damage = 40f, position = Body.corePosition });
         game.Frame();
@@ -170,7 +168,7 @@ public class PresentationTests
 
         game.Command("move 0 1");
         game.Command("hold LeftControl 0.3"); // the fast glide: the body leans into the push
-        Assert.True(Quaternion.Angle(standing, root.localRotation) > 10f, $"{Quaternion.Angle(standing, root.localRotation)}");
+        Assert.True(Quaternion.Angle(standing, root.localRotation) > 10f);
         game.Wait(1.5f);
         Assert.All(trails, t => Assert.True(t.emitting));
         game.Command("tap LeftControl");
@@ -198,7 +196,9 @@ public class PresentationTests
         game.Command("move 0 1");
         game.Wait(2.1f); // three Run cycles of 0.7 s: a plant at a quarter and three quarters of each
         game.Command("move 0 0");
-        Assert.InRange(Util.playedSounds.Count(s => s.soundString == "Play_player_footstep"), 5, 6);
+        float[] steps = Util.playedSounds.Where(s => s.soundString == "Play_player_footstep").Select(s => s.time).ToArray();
+        Assert.Equal(6, steps.Length);
+        Assert.All(steps.Zip(steps.Skip(1), (x, y) => y - x), gap => Assert.Equal(0.35f, gap, 0.02f));
 
         Ring.SpendPower(200f);
         game.Frame();
