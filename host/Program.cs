@@ -25,4 +25,5 @@ else
 {
     while (!Application.QuitRequested) game.Wait(1f);
 }
+EngineLoop.Reset(); // the game's exit: every object is destroyed, so the plug-ins' OnDestroy runs
 return 0;

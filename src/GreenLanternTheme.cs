@@ -127,7 +127,7 @@ internal static class GreenLanternTheme
         lastPlay = shouldPlay;
         RingAudio.SetTheme(shouldPlay, gain);
         // Game music is ducked only while the theme plays and ducking is enabled.
-        SetDuck(shouldPlay && RingConfig.DuckGameMusic.Value);
+        SetDuck(shouldPlay && RingConfig.DuckGameMusic.Value && RingAudio.ThemeOpen);
     }
 
     internal static void OnGUI()

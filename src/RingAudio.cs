@@ -366,6 +366,9 @@ namespace HalJordanRoR2
             Plugin.ModLogger.LogInfo($"Green Lantern theme restarted for Hal's intro (playing={themePlaying}).");
         }
 
+        /// <summary>Whether the theme's MP3 opened, so that it can play at all.</summary>
+        internal static bool ThemeOpen => IsOpen(ThemeAlias);
+
         internal static void SetTheme(bool play, float volume)
         {
             if (!IsOpen(ThemeAlias)) return;
