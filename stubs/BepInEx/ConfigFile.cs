@@ -21,8 +21,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -33,9 +31,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {

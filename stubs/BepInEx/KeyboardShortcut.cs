@@ -21,8 +21,6 @@ namespace BepInEx.Configuration
 
         // Each test holds for the frame the main key changed (or is held), with every modifier held.
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         // The .cfg form: "F7", "F7 + LeftControl"; "None" when nothing is bound.

@@ -47,8 +47,6 @@ namespace MonoMod.RuntimeDetour
         public void Dispose() => Undo();
 
         // Called by the stand-in engine before it sends a message: true when a live hook handled the call.
-        internal static bool TryInvoke(MethodBase m, object self) => TryInvoke(m, self, out _);
-
         internal static bool TryInvoke(MethodBase m, object self, out object result)
         {
             Hook[] chain;

@@ -26,10 +26,6 @@ namespace RiskOfOptions.Options
     {
         public ConfigEntryBase ConfigEntry { get; }
         public BaseOptionConfig Config { get; }
-        // The label and category the page shows: the config's name, else the entry's key and section.
-        public string Name => Config.name ?? ConfigEntry.Definition.Key;
-        public string Category => ConfigEntry.Definition.Section;
-        public string Description => ConfigEntry.Description.Description;
 
         protected BaseOption(ConfigEntryBase entry, BaseOptionConfig config)
         {

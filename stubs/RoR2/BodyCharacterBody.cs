@@ -134,7 +134,6 @@ namespace RoR2
         public bool HasBuff(BuffDef def) => GetBuffCount(def) > 0;
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
 
-        public void AddBuff(BuffDef def) { if (def != null) AddBuff(def.buffIndex); }
         public void AddBuff(BuffIndex index)
         {
             BuffDef def = BuffCatalog.GetBuffDef(index);
@@ -143,7 +142,6 @@ namespace RoR2
             if (def.canStack || b[(int)index] == 0) b[(int)index]++;
             RecalculateStats();
         }
-        public void RemoveBuff(BuffDef def) { if (def != null) RemoveBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index)
         {
             if (GetBuffCount(index) <= 0) return;

@@ -11,7 +11,6 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 hasPressBeenClaimed &= newState;

@@ -37,7 +37,7 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
 
         [Serializable]

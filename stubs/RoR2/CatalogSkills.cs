@@ -9,8 +9,6 @@ namespace RoR2.Skills
         private static readonly List<SkillDef> skillDefs = new List<SkillDef>();
         private static readonly List<SkillFamily> skillFamilies = new List<SkillFamily>();
 
-        public static IReadOnlyList<SkillDef> allSkillDefs => skillDefs;
-        public static IReadOnlyList<SkillFamily> allSkillFamilies => skillFamilies;
 
         // Called by R2API's ContentAddition; false for null or one already listed.
         public static bool Register(SkillDef skillDef)

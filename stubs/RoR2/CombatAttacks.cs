@@ -179,7 +179,6 @@ namespace RoR2
     {
         public enum SortMode { None, Distance, Angle, DistanceAndAngle }
 
-        public CharacterBody viewer;
         public Vector3 searchOrigin, searchDirection;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, minAngleFilter, maxAngleFilter = 180f;
         public TeamMask teamMaskFilter = TeamMask.all;

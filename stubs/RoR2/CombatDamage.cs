@@ -23,7 +23,6 @@ namespace RoR2
 
     public struct ProcChainMask
     {
-        public uint mask;
     }
 
     public class DamageInfo
@@ -47,7 +46,6 @@ namespace RoR2
         public readonly TeamIndex victimTeamIndex, attackerTeamIndex;
         public readonly float damageDealt, combinedHealthBeforeDamage;
         public readonly DamageTypeCombo damageType;
-        public bool isFallDamage => damageType.Has(DamageType.FallDamage);
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
@@ -116,7 +114,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
-        public bool canBeStunned = true, canBeHitStunned = true, canBeFrozen = true;
+        public bool canBeStunned = true;
         private float stunLeft;
         internal bool isStunned => stunLeft > 0f;
 

@@ -66,8 +66,7 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
-        public bool canStack, isDebuff, isHidden;
-        public Color buffColor = Color.white;
+        public bool canStack, isDebuff;
     }
 
     public static class BuffCatalog
@@ -107,7 +106,6 @@ namespace RoR2
     public struct Wave
     {
         public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) => amplitude * Mathf.Sin((cycleOffset + t * frequency) * 2f * Mathf.PI);
     }
 
     // A camera shake source: its wave, fading over its duration when amplitudeTimeDecay, felt within radius.
@@ -126,15 +124,6 @@ namespace RoR2
             s.wave = wave; s.duration = duration; s.radius = radius; s.amplitudeTimeDecay = amplitudeTimeDecay;
             Destroy(go, duration);
             return s;
-        }
-
-        // The shake now at a point: the wave, faded with age and with distance out to the radius.
-        internal float ShakeAt(Vector3 point)
-        {
-            float d = (transform.position - point).magnitude;
-            if (age >= duration || radius <= 0f || d >= radius) return 0f;
-            float fade = amplitudeTimeDecay && duration > 0f ? 1f - age / duration : 1f;
-            return wave.Evaluate(age) * fade * (1f - d / radius);
         }
 
         private void OnEnable() => age = 0f;

@@ -24,7 +24,6 @@ namespace RoR2
         public int maxStock { get; private set; }
         public float rechargeStopwatch { get; private set; }
         public float finalRechargeInterval => skillDef != null ? Mathf.Max(0f, skillDef.baseRechargeInterval) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool mustKeyPress => skillDef != null && skillDef.mustKeyPress;
 
         private List<(object source, SkillDef def, SkillOverridePriority priority)> overrides;

@@ -24,7 +24,6 @@ namespace UnityEngine
         public int fullPathHash, shortNameHash;
         public float normalizedTime, length, speed;
         public bool loop;
-        public int nameHash => fullPathHash;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == fullPathHash || h == shortNameHash; }
     }
 
@@ -174,28 +173,12 @@ namespace UnityEngine
 
         public AnimatorControllerParameter[] parameters => controller == null ? new AnimatorControllerParameter[0] : controller.parameters.ToArray();
         public int GetLayerIndex(string layerName) => controller == null ? -1 : controller.layers.FindIndex(l => l.name == layerName);
-        public float GetLayerWeight(int layerIndex) => Sync() ? layers[layerIndex].weight : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { if (Sync()) layers[layerIndex].weight = weight; }
         public bool HasState(int layerIndex, int stateID) => controller != null && layerIndex >= 0 && layerIndex < controller.layers.Count && controller.layers[layerIndex].Find(stateID) >= 0;
 
-        public float GetFloat(string name) => Value(StringToHash(name), name);
-        public float GetFloat(int id) => Value(id, null);
-        public bool GetBool(string name) => Value(StringToHash(name), name) != 0f;
-        public bool GetBool(int id) => Value(id, null) != 0f;
-        public int GetInteger(string name) => (int)Value(StringToHash(name), name);
-        public int GetInteger(int id) => (int)Value(id, null);
         public void SetFloat(string name, float value) => Set(StringToHash(name), name, value);
-        public void SetFloat(int id, float value) => Set(id, null, value);
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => Damp(StringToHash(name), name, value, dampTime, deltaTime);
         public void SetFloat(int id, float value, float dampTime, float deltaTime) => Damp(id, null, value, dampTime, deltaTime);
-        public void SetBool(string name, bool value) => Set(StringToHash(name), name, value ? 1f : 0f);
         public void SetBool(int id, bool value) => Set(id, null, value ? 1f : 0f);
-        public void SetInteger(string name, int value) => Set(StringToHash(name), name, value);
-        public void SetInteger(int id, int value) => Set(id, null, value);
-        public void SetTrigger(string name) => Set(StringToHash(name), name, 1f);
-        public void SetTrigger(int id) => Set(id, null, 1f);
-        public void ResetTrigger(string name) => Set(StringToHash(name), name, 0f);
-        public void ResetTrigger(int id) => Set(id, null, 0f);
 
         // Damped toward the target with time constant dampTime.
         private void Damp(int id, string name, float target, float dampTime, float deltaTime)
@@ -236,13 +219,6 @@ namespace UnityEngine
             float t = float.IsNegativeInfinity(normalizedTime) ? (l.cur == state && l.next < 0 ? l.t : 0f) : normalizedTime;
             l.cur = state; l.t = t; l.next = -1;
             Advance(0f);
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            int target = layer;
-            if (!Locate(StringToHash(stateName), ref target, out int state)) return;
-            Fade(target, state, normalizedTransitionDuration * Seconds(target, layers[target].cur), float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset);
         }
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)

@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (!(t.parentT is null)) t = t.parentT; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public bool IsChildOf(Transform other)
@@ -28,7 +26,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentT)) return;
@@ -113,7 +110,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRot) * (q - localPos);
             return new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
@@ -122,10 +118,5 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = localRot * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
     }
 }

@@ -103,8 +103,6 @@ namespace UnityEngine
             }
         }
 
-        public int length => keyframes.Length;
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);

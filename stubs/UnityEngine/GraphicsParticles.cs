@@ -110,7 +110,7 @@ namespace UnityEngine
         // All settings live in this struct, so copies of the object get their own.
         internal struct Settings
         {
-            public float duration, startSpeedMultiplier, startSizeMultiplier;
+            public float duration;
             public bool loop, playOnAwake;
             public MinMaxCurve startLifetime, startSpeed, startSize, startRotation, gravityModifier;
             public MinMaxGradient startColor;
@@ -155,8 +155,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
-        public bool isPlaying { get { Sync(); return playing; } }
-        public bool isEmitting { get { Sync(); return emitting; } }
         public int particleCount { get { Sync(); return live.Length; } }
 
         public void Play(bool withChildren = true)
@@ -178,10 +176,6 @@ namespace UnityEngine
             }
         }
 
-        public void Clear(bool withChildren = true)
-        {
-            foreach (ParticleSystem p in Family(withChildren)) { p.Sync(); p.live = new Particle[0]; }
-        }
 
         public void Emit(int count)
         {
@@ -353,9 +347,7 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.s.emissionEnabled; set => p.s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get { p.Sync(); return p.s.rateOverTime; } set { p.Sync(); p.s.rateOverTime = value; } }
-            public int burstCount => p.s.bursts.Length;
             public void SetBursts(Burst[] bursts) => p.s.bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
-            public Burst GetBurst(int index) => p.s.bursts[index];
         }
 
         public struct ShapeModule

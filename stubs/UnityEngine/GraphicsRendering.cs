@@ -70,8 +70,6 @@ namespace UnityEngine
         public Color GetColor(int nameID) => props.Get<Color>(nameID);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => props.Values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => props.Get<float>(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => props.Values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -81,16 +79,11 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal PropertyValues props = new PropertyValues();
-        public bool isEmpty => props.Values.Count == 0;
         public void Clear() => props.Values.Clear();
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => props.Values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => props.Get<float>(nameID);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => props.Values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => props.Get<Color>(nameID);
     }
 
     public class Mesh : Object
@@ -104,7 +97,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])(value ?? new int[0]).Clone(); }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public void RecalculateBounds()
@@ -211,7 +203,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
         internal override List<Vector3> WorldPoints() => MeshCorners(sharedMesh);
     }
 
@@ -253,13 +244,6 @@ namespace UnityEngine
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(positions, p, Math.Min(p.Length, positions.Length)); positions = p; }
         }
 
-        public void SetPosition(int index, Vector3 position)
-        {
-            var p = (Vector3[])positions.Clone();
-            p[index] = position;
-            positions = p;
-        }
-
         // Copies as many points as the line holds, like Unity.
         public void SetPositions(Vector3[] points)
         {
@@ -268,7 +252,6 @@ namespace UnityEngine
             positions = p;
         }
 
-        public Vector3 GetPosition(int index) => positions[index];
 
         internal override List<Vector3> WorldPoints()
         {

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int width { get; internal set; }
         public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -33,7 +32,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => pixels != null;
 
         public static Texture2D whiteTexture
         {
@@ -49,9 +47,6 @@ namespace UnityEngine
         }
 
         // Row 0 is the bottom of the texture.
-        public void SetPixel(int x, int y, Color color) => Readable()[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => Readable()[Index(x, y)];
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != width * height)
@@ -68,7 +63,6 @@ namespace UnityEngine
         }
 
         private Color[] Readable() => pixels ?? throw new InvalidOperationException($"Texture '{name}' is not readable.");
-        private int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
     }
 
     public sealed class Sprite : Object

@@ -80,8 +80,6 @@ namespace UnityEngine
     public sealed class GUISkin : Object
     {
         public GUIStyle label = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, wordWrap = true };
-        public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
     public static class GUIUtility
@@ -155,8 +153,6 @@ namespace UnityEngine
             Event.current = Pending.Count > 0 ? Pending.Dequeue() : null;
             return Event.current != null;
         }
-
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

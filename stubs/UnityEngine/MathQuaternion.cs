@@ -33,7 +33,6 @@ namespace UnityEngine
         private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         private static Quaternion Normalize(Quaternion q)
         {
             float m = (float)Math.Sqrt(Dot(q, q));

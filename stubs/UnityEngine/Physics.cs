@@ -43,7 +43,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
         private const float Inf = float.PositiveInfinity;
         private const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
 

@@ -39,7 +39,6 @@ namespace EntityStates
         protected SkillLocator skillLocator => outer.commonComponents.skillLocator;
         protected ModelLocator modelLocator => outer.commonComponents.modelLocator;
         protected TeamComponent teamComponent => outer.commonComponents.teamComponent;
-        protected Rigidbody rigidbody => outer.commonComponents.rigidbody;
         // Single-player host: the body's effective authority decides; objects without a body are ours.
         protected bool isAuthority => characterBody == null || characterBody.hasEffectiveAuthority;
 
@@ -57,7 +56,6 @@ namespace EntityStates
 
         protected Transform GetModelTransform() => modelLocator != null ? modelLocator.modelTransform : null;
         protected Animator GetModelAnimator() { var m = GetModelTransform(); return m != null ? m.GetComponent<Animator>() : null; }
-        protected ChildLocator GetModelChildLocator() { var m = GetModelTransform(); return m != null ? m.GetComponent<ChildLocator>() : null; }
 
         protected Ray GetAimRay() => inputBank != null ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
 
@@ -103,8 +101,6 @@ namespace EntityStates
             if (duration > 0f) animator.SetFloat(playbackRateParam, 1f / duration);
             animator.CrossFadeInFixedTime(animationStateName, crossfadeDuration, animator.GetLayerIndex(layerName));
         }
-
-        protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
     }
 
     // A state that only waits; the usual main state of a weapon machine.

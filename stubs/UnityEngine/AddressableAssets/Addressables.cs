@@ -44,15 +44,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal AsyncOperationHandle(TObject result, Exception error) { op = new Operation { Result = result, Error = error }; }
 
         public TObject Result => op != null ? op.Result : default;
-        public AsyncOperationStatus Status => op == null ? AsyncOperationStatus.None : op.Error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-        public bool IsDone => op != null;
         public TObject WaitForCompletion() => Result;
-
-        // The load has finished when the handle is made, so a new subscriber is called at once.
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add { if (op != null) value?.Invoke(this); }
-            remove { }
-        }
     }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine.Networking
     {
         private readonly List<byte> buffer = new List<byte>();
 
-        public byte[] ToArray() => buffer.ToArray();
-
         public void Write(byte value) => buffer.Add(value);
         public void Write(int value) { for (int i = 0; i < 4; i++) buffer.Add((byte)(value >> (8 * i))); }
         public void Write(float value) => Write(BitConverter.SingleToInt32Bits(value));
@@ -22,7 +20,6 @@ namespace UnityEngine.Networking
         private int position;
 
         public NetworkReader(byte[] buffer) { this.buffer = buffer ?? Array.Empty<byte>(); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
         public byte ReadByte()
         {
