@@ -29,8 +29,6 @@ namespace UnityEngine.AddressableAssets
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         private readonly Operation op;
