@@ -5,6 +5,8 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
+using static HalJordanRoR2.Tests.TestGame;
+
 namespace HalJordanRoR2.Tests;
 
 public class EagleTests
@@ -23,7 +25,6 @@ public class EagleTests
         foreach (string key in keys.Split(' ')) game.Command("tap " + key);
     }
 
-    private static CharacterBody[] Foes() => TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).ToArray();
     private static EagleOne Eagle => HostGame.Body().GetComponent<EagleOne>();
 
     // Steps until the thrown beacon is on the ground; where it landed.

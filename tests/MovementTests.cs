@@ -4,6 +4,8 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
+using static HalJordanRoR2.Tests.TestGame;
+
 namespace HalJordanRoR2.Tests;
 
 // Jobs 8, 12 and 13: Charge Ring, flight and the dodge, played with the player's keys in a run.
@@ -17,7 +19,6 @@ public class MovementTests
     }
 
     private static CharacterBody Body => HostGame.Body();
-    private static RingPowerController Ring => Body.GetComponent<RingPowerController>();
     private static EntityState State(string machine) => EntityStateMachine.FindByCustomName(Body.gameObject, machine).state;
     private static bool InMain => State("Body").GetType() == typeof(GenericCharacterMain);
     private static float Speed => Vector3.ProjectOnPlane(Body.characterMotor.velocity, Vector3.up).magnitude;

@@ -8,6 +8,8 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
+using static HalJordanRoR2.Tests.TestGame;
+
 namespace HalJordanRoR2.Tests;
 
 // Jobs 18, 19 and 20: the character select display, the drop pod and the body's effects, read from
@@ -15,7 +17,6 @@ namespace HalJordanRoR2.Tests;
 public class PresentationTests
 {
     private static CharacterBody Body => HostGame.Body();
-    private static RingPowerController Ring => Body.GetComponent<RingPowerController>();
     private static Transform Model => Body.modelLocator.modelTransform;
     private static Transform Part(Component root, string name) => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
     private static GameObject[] Found(string name) => Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith(name)).Select(t => t.gameObject).ToArray();

@@ -7,24 +7,12 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
+using static HalJordanRoR2.Tests.TestGame;
+
 namespace HalJordanRoR2.Tests;
 
 public class RunTests
 {
-    private static CharacterBody Player => HostGame.Body();
-    private static RingPowerController Ring => Player.GetComponent<RingPowerController>();
-
-    // Plays the commands and returns the damage the game reported meanwhile.
-    private static List<DamageReport> Play(HostGame game, params string[] commands)
-    {
-        var hits = new List<DamageReport>();
-        Action<DamageReport> add = hits.Add;
-        GlobalEventManager.onServerDamageDealt += add;
-        try { foreach (string command in commands) game.Command(command); }
-        finally { GlobalEventManager.onServerDamageDealt -= add; }
-        return hits;
-    }
-
     [Fact]
     public void ConstructComboLungesBuildsFreeflowBreaksStanceThenCrits()
     {

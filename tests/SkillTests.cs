@@ -6,24 +6,12 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
+using static HalJordanRoR2.Tests.TestGame;
+
 namespace HalJordanRoR2.Tests;
 
 public class SkillTests
 {
-    private static CharacterBody Player => HostGame.Body();
-    private static RingPowerController Ring => Player.GetComponent<RingPowerController>();
-
-    // Plays the commands and returns the damage the game reported meanwhile.
-    private static List<DamageReport> Play(HostGame game, params string[] commands)
-    {
-        var hits = new List<DamageReport>();
-        Action<DamageReport> add = hits.Add;
-        GlobalEventManager.onServerDamageDealt += add;
-        try { foreach (string command in commands) game.Command(command); }
-        finally { GlobalEventManager.onServerDamageDealt -= add; }
-        return hits;
-    }
-
     private static HostGame Start(string loadout, params string[] spawns)
     {
         var game = TestGame.Start();
@@ -33,7 +21,6 @@ public class SkillTests
         return game;
     }
 
-    private static CharacterBody[] Foes => TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(t => t.body).ToArray();
 
     private static bool Seen(string prefix) => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.parent == null && t.name.StartsWith(prefix));
 
@@ -45,7 +32,7 @@ public class SkillTests
         Assert.True(Seen("Construct_DC_LightFist"));
         hits.AddRange(Play(game, "wait 1.5", "release Mouse0"));
         Assert.True(hits.Count >= 4 && hits.All(h => h.victimBody.name.StartsWith("GolemBody")));
-        Assert.Equal(80f, Foes[1].healthComponent.health);
+        Assert.Equal(80f, Foes()[1].healthComponent.health);
     }
 
     [Fact]
@@ -58,7 +45,7 @@ public class SkillTests
         float power = Ring.Power;
         var hits = Play(game, "wait 1");
         Assert.Equal(20, hits.Count);
-        Assert.Equal(10, hits.Count(h => h.victim == Foes[1].healthComponent));
+        Assert.Equal(10, hits.Count(h => h.victim == Foes()[1].healthComponent));
         Assert.Equal(power - 6f - RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.15f);
         game.Command("wait 1.75");
         Assert.Equal("RingBeamFire", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
@@ -77,7 +64,7 @@ public class SkillTests
         game = Start("0 3 0 0", "LemurianMaster 0 0 31", "LemurianMaster 3 0 33", "LemurianMaster 0 0 44");
         game.Command("aim 0 0.25 1");
         hits = Play(game, "press Mouse1", "release Mouse1", "wait 1");
-        Assert.Equal(new[] { Foes[0], Foes[1] }, hits.Select(h => h.victimBody).OrderBy(b => b.footPosition.x));
+        Assert.Equal(new[] { Foes()[0], Foes()[1] }, hits.Select(h => h.victimBody).OrderBy(b => b.footPosition.x));
         Assert.Equal(2, Player.skillLocator.secondary.stock);
     }
 
@@ -91,7 +78,7 @@ public class SkillTests
     public void SpecialsFormTheirConstructAndHitOnlyWhatTheyReach(int variant, string construct, string golem, string lemurian, string marks)
     {
         var game = Start($"0 0 0 {variant}", "GolemMaster " + golem, "LemurianMaster " + lemurian);
-        CharacterBody target = Foes[0];
+        CharacterBody target = Foes()[0];
         float power = Ring.Power, z = target.footPosition.z;
         var seen = new HashSet<string>();
         var hits = Play(game, "tap R");

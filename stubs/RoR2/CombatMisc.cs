@@ -108,13 +108,12 @@ namespace RoR2
         public float amplitude, frequency, cycleOffset;
     }
 
-    // A camera shake source: its wave, fading over its duration when amplitudeTimeDecay, felt within radius.
+    // A camera shake source: keeps its wave, duration and radius (no camera is shaken here); gone after its duration.
     public class ShakeEmitter : MonoBehaviour
     {
         public Wave wave;
         public float duration, radius;
         public bool amplitudeTimeDecay = true;
-        private float age;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool amplitudeTimeDecay)
         {
@@ -125,17 +124,12 @@ namespace RoR2
             Destroy(go, duration);
             return s;
         }
-
-        private void OnEnable() => age = 0f;
-        private void Update() => age += Time.deltaTime;
     }
 
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration = 1f;
-        public bool resetAgeOnDisable;
         private float age;
-        private void OnDisable() { if (resetAgeOnDisable) age = 0f; }
         private void FixedUpdate() { age += Time.fixedDeltaTime; if (age >= duration) Destroy(gameObject); }
     }
 

@@ -68,8 +68,7 @@ namespace UnityEngine
                 return null;
             }
             foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (r != null && GetComponent(r) == null) AddComponent(r);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             Component c = Attach(type);
             EngineLoop.Refresh(c);
             return c;
