@@ -244,10 +244,10 @@ namespace HalJordanRoR2
                 0f, false, InterruptPriority.Any);
             ConstructRifle = Make("GreenLanternConstructRifle",
                 "GREEN_LANTERN_CONSTRUCT_RIFLE", typeof(ConstructRifleFire),
-                icon("Skill_DC_Rifle", "Skill_Secondary"), 0f, false, InterruptPriority.Skill, false);
+                icon("Skill_DC_Rifle", "Skill_Secondary"), 0f, false, InterruptPriority.Any, false);
             GrenadeLauncher = Make("GreenLanternGrenadeLauncher",
                 "GREEN_LANTERN_GRENADE_LAUNCHER", typeof(GrenadeLauncherFire),
-                icon("Skill_DC_Grenade", "Skill_Secondary"), 3f, false, InterruptPriority.Skill, false, 3);
+                icon("Skill_DC_Grenade", "Skill_Secondary"), 3f, false, InterruptPriority.Any, false, 3);
             TankBarrage = Make("GreenLanternTankBarrage",
                 "GREEN_LANTERN_TANK_BARRAGE", typeof(TankBarrageCast),
                 icon("Skill_DC_Tank", "Skill_Special"), 10f, true, InterruptPriority.PrioritySkill);

@@ -52,20 +52,41 @@ public class SkillTests
         game.Command("wait 0.2");
         Assert.Equal("Idle", EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name);
 
-        // Construct Rifle: a shot each interval, each dealing its damage and paying its cost.
+        // Construct Rifle: one rifle in the hand for the whole hold, a shot each interval, each dealing its damage and paying its cost.
         game = Start("0 2 0 0", "LemurianMaster 0 0 10");
         power = Ring.Power;
-        hits = Play(game, "hold Mouse1 1.2");
+        var formed = new List<float>();
+        hits = Hold(game, 1.2f, () => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith("Construct_DC_Rifle")).Select(t => t.gameObject), formed);
+        Assert.Single(formed);
         Assert.Equal(5, hits.Count);
         Assert.All(hits, h => Assert.Equal(Player.damage * RingConfig.RifleDamage.Value * (h.damageInfo.crit ? 2f : 1f), h.damageDealt, 0.01f));
         Assert.Equal(power - 5 * RingConfig.RifleShotCost.Value - 1.2f * RingConfig.PassiveDrainPerSecond.Value, Ring.Power, 0.05f);
 
-        // Grenade Launcher: the lobbed shell bursts on the ground by two Lemurians, the third is out of its radius.
+        // Grenade Launcher, held: one lobbed shell per 0.4 s cast until the three stocks are spent; they burst on the ground by two Lemurians, the third is out of their radius.
         game = Start("0 3 0 0", "LemurianMaster 0 0 31", "LemurianMaster 3 0 33", "LemurianMaster 0 0 44");
+        CharacterBody[] foes = Foes();
         game.Command("aim 0 0.25 1");
-        hits = Play(game, "press Mouse1", "release Mouse1", "wait 1");
-        Assert.Equal(new[] { Foes()[0], Foes()[1] }, hits.Select(h => h.victimBody).OrderBy(b => b.footPosition.x));
-        Assert.Equal(2, Player.skillLocator.secondary.stock);
+        var lobbed = new List<float>();
+        hits = Hold(game, 1.2f, () => UnityEngine.Object.FindObjectsOfType<ConstructGrenade>().Select(g => g.gameObject), lobbed);
+        Assert.Equal(3, lobbed.Count);
+        Assert.All(lobbed.Skip(1).Zip(lobbed), gap => Assert.Equal(0.42f, gap.First - gap.Second, 0.03f));
+        Assert.Equal(0, Player.skillLocator.secondary.stock);
+        hits.AddRange(Play(game, "wait 1"));
+        Assert.Equal(new[] { foes[0], foes[1] }, hits.Select(h => h.victimBody).Distinct().OrderBy(b => b.footPosition.x));
+    }
+
+    // Holds the secondary for the given time, one frame a step, noting the time each new watched object appears.
+    private static List<DamageReport> Hold(HostGame game, float seconds, Func<IEnumerable<GameObject>> watch, List<float> appeared)
+    {
+        var seen = new HashSet<GameObject>();
+        var hits = Play(game, "press Mouse1");
+        for (int i = 0; i < Mathf.RoundToInt(seconds / HostGame.FrameTime); i++)
+        {
+            hits.AddRange(Play(game, "wait 0"));
+            foreach (GameObject shown in watch()) if (seen.Add(shown)) appeared.Add(Time.time);
+        }
+        hits.AddRange(Play(game, "release Mouse1"));
+        return hits;
     }
 
     [Theory]

@@ -53,15 +53,18 @@ public class StartTests
     [Fact]
     public void SettingsPageOnlyWithRiskOfOptions()
     {
-        TestGame.Start();
+        var game = TestGame.Start();
         var page = ModSettingsManager.Pages[MyPluginInfo.PLUGIN_GUID];
         Assert.StartsWith("Green Lantern (Hal Jordan).", page.Description);
         Assert.NotNull(page.Icon);
         Assert.Equal(13, page.Options.Count);
         Assert.Contains(page.Options, o => o.ConfigEntry == RingConfig.DodgeKey);
 
-        TestGame.Start(riskOfOptions: false);
+        // Without it the config still works: a key edited in the file is the one used.
+        string cfg = Path.Combine(game.Root, "BepInEx", "config", MyPluginInfo.PLUGIN_GUID + ".cfg");
+        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Dodge Key = LeftAlt", "Dodge Key = V"));
+        TestGame.Start(game.Root, riskOfOptions: false);
         Assert.False(ModSettingsManager.Pages.ContainsKey(MyPluginInfo.PLUGIN_GUID));
-        Assert.NotNull(RingConfig.DodgeKey);
+        Assert.Equal(UnityEngine.KeyCode.V, RingConfig.DodgeKey.Value.MainKey);
     }
 }
