@@ -22,7 +22,9 @@ public class SkillTests
     }
 
 
-    private static bool Seen(string prefix) => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.parent == null && t.name.StartsWith(prefix));
+    private static IEnumerable<GameObject> TopLevel(string prefix) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith(prefix)).Select(t => t.gameObject);
+
+    private static bool Seen(string prefix) => TopLevel(prefix).Any();
 
     [Fact]
     public void CorpsArsenalStrikesWithTheCorpsConstructs()
@@ -56,7 +58,7 @@ public class SkillTests
         game = Start("0 2 0 0", "LemurianMaster 0 0 10");
         power = Ring.Power;
         var formed = new List<float>();
-        hits = Hold(game, 1.2f, () => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith("Construct_DC_Rifle")).Select(t => t.gameObject), formed);
+        hits = Hold(game, 1.2f, () => TopLevel("Construct_DC_Rifle"), formed);
         Assert.Single(formed);
         Assert.Equal(5, hits.Count);
         Assert.All(hits, h => Assert.Equal(Player.damage * RingConfig.RifleDamage.Value * (h.damageInfo.crit ? 2f : 1f), h.damageDealt, 0.01f));
