@@ -64,7 +64,7 @@ namespace HalJordanRoR2
                 lastHealth = health != null ? health.combinedHealth : 0f;
                 // Subscribed only for the local body, which is why OnDestroy unsubscribes only
                 // under local.
-                GlobalEventManager.onDeathProcServer += OnCharacterDeath;
+                GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeath;
                 Plugin.ModLogger.LogInfo($"Green Lantern loadout: voice={HalVoice.Pack ?? (HalVoice.Enabled ? "Hal Jordan" : "none")}, sounds={(RingAudio.CorpsSounds ? "Corps" : "classic")}, primary={body.skillLocator?.primary?.skillDef?.skillName}, secondary={body.skillLocator?.secondary?.skillDef?.skillName}, special={body.skillLocator?.special?.skillDef?.skillName}.");
             }
             if (!spoke && Time.time - startTime >= SpawnLineDelay)
@@ -139,7 +139,7 @@ namespace HalJordanRoR2
         {
             if (local)
             {
-                GlobalEventManager.onDeathProcServer -= OnCharacterDeath;
+                GlobalEventManager.onCharacterDeathGlobal -= OnCharacterDeath;
                 // Resets the shared static state so the next character starts silent and on
                 // classic sounds.
                 HalVoice.Enabled = false;

@@ -203,11 +203,11 @@ namespace HalJordanRoR2
             float labelY = bar.yMax + 2f * scale;
             Color labelColour = low ? Amber : state.Charging ? BrightGreen : new Color(0.85f, 1f, 0.88f);
             Vector2 labelSize = labelStyle.CalcSize(new GUIContent(label));
-            LogoLabel(new Rect(barX, labelY, labelSize.x + 8f, 30f * scale), label, labelStyle, labelColour, 0.14f, scale);
+            Lettering(new Rect(barX, labelY, labelSize.x + 8f, 30f * scale), label, labelStyle, labelColour, 0.14f, scale);
             // Rounding up means any power above zero shows at least 1%, and only a truly empty
             // ring reads 0%.
             string percent = Mathf.CeilToInt(target * 100f) + "%";
-            LogoLabel(new Rect(barX + labelSize.x + 12f * scale, labelY, 160f * scale, 30f * scale), percent, numberStyle, labelColour, 0.14f, scale);
+            Lettering(new Rect(barX + labelSize.x + 12f * scale, labelY, 160f * scale, 30f * scale), percent, numberStyle, labelColour, 0.14f, scale);
             if (state.Flying)
             {
                 // The boost's cooldown, beside the percentage while flying.
@@ -215,14 +215,14 @@ namespace HalJordanRoR2
                 bool ready = state.BoostCooldown <= 0f;
                 // The cooldown is rounded up, so 0.2 s left reads "BOOST 1" and never "BOOST 0".
                 string boost = ready ? "BOOST READY" : "BOOST " + Mathf.CeilToInt(state.BoostCooldown);
-                LogoLabel(new Rect(after, labelY, 220f * scale, 30f * scale), boost,
+                Lettering(new Rect(after, labelY, 220f * scale, 30f * scale), boost,
                     numberStyle, ready ? BrightGreen : new Color(0.45f, 0.6f, 0.48f, 0.8f), 0.14f, scale);
             }
 
             // Willpower's percentage, at the right end of its segments.
             string will = "WILL " + Mathf.CeilToInt(state.Willpower * 100f) + "%";
             Color willColour = state.Willpower > 0f ? new Color(0.75f, 1f, 0.8f) : new Color(0.45f, 0.6f, 0.48f, 0.8f);
-            LogoLabel(new Rect(barX + barWidth + 8f * scale, willY - 9f * scale, 140f * scale, 26f * scale),
+            Lettering(new Rect(barX + barWidth + 8f * scale, willY - 9f * scale, 140f * scale, 26f * scale),
                 will, numberStyle, willColour, 0.14f, scale);
 
             // The combo, above the gauge while it's live: it swells for a moment when a hit
@@ -237,7 +237,7 @@ namespace HalJordanRoR2
                 comboStyle.fontSize = Mathf.RoundToInt(34f * scale * punch);
                 Color comboColour = Color.Lerp(new Color(0.45f, 0.8f, 0.5f, 0.8f), BrightGreen, state.ComboFreshness);
                 string combo = "FREEFLOW x" + state.Combo + "  +" + Mathf.RoundToInt(state.ComboBonus * 100f) + "%";
-                LogoLabel(new Rect(barX, willY - 46f * scale, barWidth + 160f * scale, 46f * scale),
+                Lettering(new Rect(barX, willY - 46f * scale, barWidth + 160f * scale, 46f * scale),
                     combo, comboStyle, comboColour, 0.22f, scale);
             }
 
@@ -274,11 +274,11 @@ namespace HalJordanRoR2
             Fill(bg, new Color(0f, 0.050f, 0.015f, 0.75f * alpha));
             Fill(new Rect(bg.x, bg.yMax - 3f * scale, bg.width, 3f * scale), WithAlpha(Green, 0.9f * alpha));
 
-            LogoLabel(new Rect((Screen.width - textSize.x) / 2f, rect.y, textSize.x + 12f * scale, textSize.y),
+            Lettering(new Rect((Screen.width - textSize.x) / 2f, rect.y, textSize.x + 12f * scale, textSize.y),
                 text, comboStyle, WithAlpha(BrightGreen, alpha), 0.22f, scale);
             if (subtitle != null)
             {
-                LogoLabel(new Rect((Screen.width - subSize.x) / 2f, rect.y + textSize.y, subSize.x + 8f * scale, subSize.y),
+                Lettering(new Rect((Screen.width - subSize.x) / 2f, rect.y + textSize.y, subSize.x + 8f * scale, subSize.y),
                     subtitle, numberStyle, new Color(0.6f, 0.8f, 0.63f, alpha), 0.14f, scale);
             }
 
@@ -333,18 +333,18 @@ namespace HalJordanRoR2
             }
 
             Vector2 titleSize = labelStyle.CalcSize(new GUIContent(title));
-            LogoLabel(new Rect(rect.x + 62f * scale, rect.y + 4f * scale, titleSize.x + 8f * scale, 30f * scale),
+            Lettering(new Rect(rect.x + 62f * scale, rect.y + 4f * scale, titleSize.x + 8f * scale, 30f * scale),
                 title, labelStyle, new Color(0.85f, 1f, 0.88f), 0.14f, scale);
-            LogoLabel(new Rect(rect.x + 70f * scale + titleSize.x, rect.y + 6f * scale, 90f * scale, 26f * scale),
+            Lettering(new Rect(rect.x + 70f * scale + titleSize.x, rect.y + 6f * scale, 90f * scale, 26f * scale),
                 keyHint, numberStyle, new Color(0.55f, 0.75f, 0.58f), 0.14f, scale);
-            LogoLabel(new Rect(rect.x + 62f * scale, rect.y + 32f * scale, 280f * scale, 26f * scale),
+            Lettering(new Rect(rect.x + 62f * scale, rect.y + 32f * scale, 280f * scale, 26f * scale),
                 credit, numberStyle, new Color(0.55f, 0.75f, 0.58f), 0.14f, scale);
 
             Rect track = new Rect(rect.xMax - 92f * scale, rect.center.y - 15f * scale, 76f * scale, 30f * scale);
             Fill(track, on ? WithAlpha(Green, 0.85f) : new Color(0.12f, 0.16f, 0.13f, 1f));
             Fill(new Rect(on ? track.xMax - 28f * scale : track.x + 2f * scale, track.y + 2f * scale, 26f * scale, 26f * scale),
                 on ? BrightGreen : new Color(0.55f, 0.6f, 0.56f, 1f));
-            LogoLabel(new Rect(on ? track.x + 8f * scale : track.x + 32f * scale, track.y + 2f * scale, 40f * scale, 26f * scale),
+            Lettering(new Rect(on ? track.x + 8f * scale : track.x + 32f * scale, track.y + 2f * scale, 40f * scale, 26f * scale),
                 on ? "ON" : "OFF", numberStyle,
                 on ? new Color(0f, 0.15f, 0.04f, 1f) : new Color(0.8f, 0.85f, 0.8f, 1f), 0f, scale);
             GUI.matrix = restoreMatrix;

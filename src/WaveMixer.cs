@@ -133,7 +133,7 @@ namespace HalJordanRoR2
 
         internal static void Stop()
         {
-            if (!Ready) return;
+            if (!running) return;
             running = false;
             // Waits at most a second; a thread still blocked then is left running and teardown
             // goes ahead.
@@ -351,8 +351,8 @@ namespace HalJordanRoR2
                 if (result != 0)
                 {
                     Plugin.ModLogger.LogWarning("Sound effects mixer stopped (waveOutWrite " + result + ").");
-                    // Voices stop being accepted; Stop still frees the device, because it only
-                    // checks Ready.
+                    // Voices stop being accepted; Stop still frees the device, because it checks
+                    // running, which stays set.
                     Ready = false;
                     return;
                 }

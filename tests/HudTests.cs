@@ -27,6 +27,8 @@ public class HudTests
         game.Command("hold Mouse0 2.5");
         int before = Percent();
         Assert.Contains("RING POWER", Labels());
+        // Labels show their own colour, untinted by the bar fills drawn before them.
+        Assert.Equal(new Color(0.85f, 1f, 0.88f), Label("RING POWER").color);
         Assert.Contains(Labels(), t => t.StartsWith("FREEFLOW x"));
         Assert.Contains(Labels(), t => t.StartsWith("WILL ") && t != "WILL 0%");
         // 26 willpower segments, and a fill over the ones the hits have earned.
@@ -60,6 +62,7 @@ public class HudTests
         Assert.Contains("EAGLE-1 REARMING", Labels());
         game.Command("wait 12.1");
         float fresh = Label("EAGLE-1 REARMED").color.a;
+        Assert.Equal(new Color(0.75f, 1f, 0.8f, fresh), Label("EAGLE-1 REARMED").color);
         game.Command("wait 1.7");
         Assert.True(Label("EAGLE-1 REARMED").color.a < fresh);
         game.Command("wait 0.5");
@@ -78,7 +81,8 @@ public class HudTests
         game.Command($"click {on.center.x} {on.center.y}");
         game.Command("wait 0.2");
         Assert.False(RingConfig.PlayThemeInRuns.Value);
-        Assert.Contains("OFF", Labels());
+        Assert.Equal(new Color(0.8f, 0.85f, 0.8f, 1f), Label("OFF").color);
+        Assert.Equal(new Color(0.85f, 1f, 0.88f), Label("EASY LOVER").color);
         Assert.Contains("EASY LOVER: OFF", Labels());
         Assert.Contains("Play Theme In Runs = false",
             File.ReadAllText(Path.Combine(game.Root, "BepInEx", "config", MyPluginInfo.PLUGIN_GUID + ".cfg")));
