@@ -9,9 +9,9 @@ using UnityEngine.Networking;
 
 namespace HalJordanRoR2
 {
-    // c.1.j - constructs formed by the ring and the weapons built from them.
+    // Constructs formed by the ring and the weapons built from them.
 
-    // c.1.j.1 - a jet flown along its launch direction until it strikes the world or its flight
+    // A jet flown along its launch direction until it strikes the world or its flight
     // time runs out, then exploding.
     internal sealed class JetConstruct : MonoBehaviour
     {
@@ -106,7 +106,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.j.2 - a wall that forms, pushes forward along the ground knocking foes back until it
+    // A wall that forms, pushes forward along the ground knocking foes back until it
     // meets a wall, holds for a moment, then dissolves.
     internal sealed class SpikeWallConstruct : MonoBehaviour
     {
@@ -198,7 +198,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.j.3 - the cage: it holds whatever is inside when it forms, then crushes it with a
+    // The cage: it holds whatever is inside when it forms, then crushes it with a
     // stunning blast.
     internal sealed class CageConstruct : MonoBehaviour
     {
@@ -244,7 +244,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.j.4 - what the launcher throws: a grenade that flies under gravity and bursts on impact
+    // What the launcher throws: a grenade that flies under gravity and bursts on impact
     // or at the end of its life.
     internal sealed class ConstructGrenade : MonoBehaviour
     {
@@ -312,7 +312,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.j.5 - the fist itself: whichever construct the hands were shaped into for each step.
+    // The fist itself: whichever construct the hands were shaped into for each step.
     internal sealed class CorpsStrike : ConstructStrike
     {
         // Right first, then left - LightFist, Spring and the like are the right hand; the bare hand
@@ -370,7 +370,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.k - two weapons held in the right hand.
+    // Two weapons held in the right hand.
 
     // The rifle: single shots for as long as the button is held, each spending ring power.
     internal sealed class ConstructRifleFire : BaseSkillState
@@ -534,7 +534,7 @@ namespace HalJordanRoR2
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 
-    // c.1.l - full-body casts that form a construct at their trigger time, scaled by attack speed.
+    // Full-body casts that form a construct at their trigger time, scaled by attack speed.
     internal abstract class CorpsCast : BaseSkillState
     {
         protected Vector3 Forward { get; private set; }
@@ -586,7 +586,7 @@ namespace HalJordanRoR2
         public override InterruptPriority GetMinimumInterruptPriority() => triggered && fixedAge >= duration * 0.7f ? InterruptPriority.Any : InterruptPriority.PrioritySkill;
     }
 
-    // c.1.l.1 - a tank construct formed on the ground ahead.
+    // A tank construct formed on the ground ahead.
     internal sealed class TankBarrageCast : CorpsCast
     {
         protected override string Animation => "DC_RingConstruct";
@@ -599,7 +599,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.l.2 - the jet, launched along the aim. The pitch is clamped to -12 to 30 degrees so a
+    // The jet, launched along the aim. The pitch is clamped to -12 to 30 degrees so a
     // near-vertical aim still sends it forward rather than straight up or down.
     internal sealed class JetStrikeCast : CorpsCast
     {
@@ -623,7 +623,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.l.3 - the wall: formed just ahead on the ground and pushed forward.
+    // The wall: formed just ahead on the ground and pushed forward.
     internal sealed class SpikeWallCast : CorpsCast
     {
         protected override string Animation => "DC_BlockPush";
@@ -637,7 +637,7 @@ namespace HalJordanRoR2
         }
     }
 
-    // c.1.l.4 - the cage: formed on the ground at the aimed point, closing on whatever is there
+    // The cage: formed on the ground at the aimed point, closing on whatever is there
     // when it is cast.
     internal sealed class PowerCageCast : CorpsCast
     {

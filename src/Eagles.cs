@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace HalJordanRoR2
 {
-    // c.1.m - the eagle air-strike kit, called in by arrow codes.
+    // The eagle air-strike kit, called in by arrow codes.
 
     // One stratagem: its strike, display name, number of uses and arrow code. No code is a prefix
     // of another, so the input can tell them apart.

@@ -156,10 +156,10 @@ namespace HalJordanRoR2
 
             if (IsRoll)
             {
-                // The roll direction becomes the heading, so nothing swings mid-roll.
-                characterBody.SetAimTimer(0f);
                 // The aim timer is zeroed so the aim does not turn the body back before the roll
                 // ends.
+                characterBody.SetAimTimer(0f);
+                // The roll direction becomes the heading, so nothing swings mid-roll.
                 characterDirection.forward = Direction;
             }
 

@@ -273,16 +273,16 @@ namespace HalJordanRoR2
         /// </summary>
         internal static float ThemeDuckUntil { get; private set; }
 
+        /// <summary>
+        /// All the times are in seconds after the display appears. The flare rises from 1.42 to
+        /// 1.7, holds and flickers until 2.97, and is gone at 3.37.
+        /// </summary>
         private const float LandTime = 0.32f;
         private const float PoseStart = 0.92f;
         private const float FlareIn = 1.42f;
         private const float FlarePeak = 1.7f;
         private const float FlareOut = 2.97f;
         private const float FlareGone = 3.37f;
-        /// <summary>
-        /// All the times are in seconds after the display appears. The flare rises from 1.42 to
-        /// 1.7, holds and flickers until 2.97, and is gone at 3.37.
-        /// </summary>
         private const float FlareIntensity = 5f;
 
         private readonly List<GameObject> effects = new List<GameObject>();

@@ -1,4 +1,4 @@
-// The self-test (job 21). HalAutoTest reads the game's command line, so the host is started in a process
+// The self-test. HalAutoTest reads the game's command line, so the host is started in a process
 // of its own with the flags, as a player starts it; --fast steps its frames without waiting.
 using System;
 using System.Diagnostics;

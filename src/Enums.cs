@@ -3,7 +3,7 @@ namespace HalJordanRoR2
     internal enum FlightMode { Hover, Slow, Fast }
 
     /// <summary>
-    /// The directional flips, named for the way they head.
+    /// The arrows that make up an eagle call code.
     /// </summary>
     internal enum Arrow : byte { Up, Down, Left, Right }
 
