@@ -20,7 +20,7 @@ namespace HalJordanRoR2
         private float speed;
         private HurtBox target;
         private float age;
-        private float dust;
+        private float exhaustTimer;
         private bool exploded;
 
         internal static CarConstruct Spawn(CharacterBody owner, bool authority, Vector3 position, Vector3 direction)
@@ -62,10 +62,10 @@ namespace HalJordanRoR2
 
         private void Exhaust()
         {
-            dust -= Time.deltaTime;
-            if (dust <= 0f)
+            exhaustTimer -= Time.deltaTime;
+            if (exhaustTimer <= 0f)
             {
-                dust = 0.06f;
+                exhaustTimer = 0.06f;
                 ConstructEffects.SpawnBurst(transform.position - transform.forward * 2.3f + Vector3.up * 0.4f, 0.9f, 0.25f);
             }
         }

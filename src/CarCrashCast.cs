@@ -146,13 +146,13 @@ namespace HalJordanRoR2
             characterDirection.forward = direction;
             // This is the real ground speed over the last tick, measured from actual foot
             // movement. The floor on dt avoids a division by zero.
-            var progress = Vector3.ProjectOnPlane(characterBody.footPosition - lastPosition, Vector3.up).magnitude / Mathf.Max(dt, 0.0001f);
+            var groundSpeed = Vector3.ProjectOnPlane(characterBody.footPosition - lastPosition, Vector3.up).magnitude / Mathf.Max(dt, 0.0001f);
             lastPosition = characterBody.footPosition;
             var closeToTarget = hasTarget
                 && Vector3.Distance(target.transform.position, characterBody.footPosition) <= BailDistance + speed * 0.12f;
             // After 0.9 s, moving under a quarter of the commanded speed counts as stuck against
             // something.
-            var blocked = fixedAge > FormTime + 0.6f && progress < speed * 0.25f;
+            var blocked = fixedAge > FormTime + 0.6f && groundSpeed < speed * 0.25f;
             if (closeToTarget || blocked || fixedAge >= FormTime + MaxDrive)
                 Bail(closeToTarget ? "close to the target" : blocked ? "blocked" : "out of road");
         }

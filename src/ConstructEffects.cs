@@ -69,15 +69,15 @@ namespace HalJordanRoR2
             }
 
             int corpsCount = 0;
-            var corpsKinds = (ConstructKind[])System.Enum.GetValues(typeof(ConstructKind));
+            var kinds = (ConstructKind[])System.Enum.GetValues(typeof(ConstructKind));
 
-            foreach (ConstructKind corpsKind in corpsKinds)
+            foreach (ConstructKind kind in kinds)
             {
-                string name = "Construct_" + corpsKind;
+                string name = "Construct_" + kind;
 
                 // Only DC_ kinds are counted here, so an ability prefab that is also an enum value
                 // is never counted twice.
-                if (corpsKind.ToString().StartsWith("DC_", System.StringComparison.Ordinal))
+                if (kind.ToString().StartsWith("DC_", System.StringComparison.Ordinal))
                 {
                     GameObject prefab = bundle.LoadAsset<GameObject>(name);
 
@@ -91,7 +91,7 @@ namespace HalJordanRoR2
 
             // HasCorps needs every DC_ kind in the enum to have a prefab; one missing leaves it
             // false while the ones found stay usable through Has.
-            HasCorps = corpsCount == corpsKinds.Count(k => k.ToString().StartsWith("DC_", System.StringComparison.Ordinal));
+            HasCorps = corpsCount == kinds.Count(k => k.ToString().StartsWith("DC_", System.StringComparison.Ordinal));
 
             Plugin.ModLogger.LogInfo(
                 $"Corps constructs in the bundle: {corpsCount}{(HasCorps ? " (Corps loadouts enabled)" : string.Empty)}.");

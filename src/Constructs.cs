@@ -287,10 +287,10 @@ namespace HalJordanRoR2
             Ray ray = new Ray(start, step);
             // With an owner, the owner's own colliders are skipped so the grenade does not burst
             // on the thrower at launch.
-            if (owner != null ? Util.CharacterRaycast(owner.gameObject, ray, out RaycastHit fly, step.magnitude, mask, QueryTriggerInteraction.Ignore)
-                : Physics.Raycast(ray, out fly, step.magnitude, mask, QueryTriggerInteraction.Ignore))
+            if (owner != null ? Util.CharacterRaycast(owner.gameObject, ray, out RaycastHit hit, step.magnitude, mask, QueryTriggerInteraction.Ignore)
+                : Physics.Raycast(ray, out hit, step.magnitude, mask, QueryTriggerInteraction.Ignore))
             {
-                Explode(fly.point);
+                Explode(hit.point);
                 return;
             }
             transform.position = start + step;
@@ -594,8 +594,8 @@ namespace HalJordanRoR2
         protected override float TriggerTime => 0.4f;
         protected override void Trigger()
         {
-            Vector3 tp = CorpsDamage.Ground(characterBody.footPosition + Forward * 3.4f, 3f, 14f);
-            TankConstruct.Spawn(characterBody, isAuthority, tp, Forward);
+            Vector3 position = CorpsDamage.Ground(characterBody.footPosition + Forward * 3.4f, 3f, 14f);
+            TankConstruct.Spawn(characterBody, isAuthority, position, Forward);
         }
     }
 
@@ -631,8 +631,8 @@ namespace HalJordanRoR2
         protected override float TriggerTime => 0.42f;
         protected override void Trigger()
         {
-            Vector3 sp = CorpsDamage.Ground(characterBody.footPosition + Forward * 1.8f, 3f, 14f);
-            SpikeWallConstruct.Spawn(characterBody, isAuthority, sp, Forward);
+            Vector3 position = CorpsDamage.Ground(characterBody.footPosition + Forward * 1.8f, 3f, 14f);
+            SpikeWallConstruct.Spawn(characterBody, isAuthority, position, Forward);
             GetComponent<HalMotion>()?.Punch(1.2f);
         }
     }
@@ -648,10 +648,10 @@ namespace HalJordanRoR2
         protected override float TriggerTime => 0.4f;
         protected override void Trigger()
         {
-            Vector3 aim = CorpsDamage.AimPoint(characterBody, GetAimRay(), Range);
+            Vector3 aimPoint = CorpsDamage.AimPoint(characterBody, GetAimRay(), Range);
             // The aim point is snapped to ground so the cage forms on the floor even when aiming
             // at a body or wall.
-            CageConstruct.Spawn(characterBody, isAuthority, CorpsDamage.Ground(aim, 2f, 20f));
+            CageConstruct.Spawn(characterBody, isAuthority, CorpsDamage.Ground(aimPoint, 2f, 20f));
         }
     }
 }

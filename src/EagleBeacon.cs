@@ -137,10 +137,10 @@ namespace HalJordanRoR2
         {
             landed = true;
             transform.position = point;
-            HurtBox body = collider != null ? collider.GetComponent<HurtBox>() : null;
-            if (body != null)
+            HurtBox hurtBox = collider != null ? collider.GetComponent<HurtBox>() : null;
+            if (hurtBox != null)
             {
-                follow = body.transform;
+                follow = hurtBox.transform;
                 followOffset = follow.InverseTransformPoint(point);
             }
             beam = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -160,7 +160,7 @@ namespace HalJordanRoR2
                 renderer.SetPropertyBlock(block);
             }
             ConstructEffects.SpawnBurst(point, 1.6f, 0.25f);
-            HalAutoTest.Trace($"eagle beacon landed at {point} ({(body != null ? "on an enemy" : "on the ground")})");
+            HalAutoTest.Trace($"eagle beacon landed at {point} ({(hurtBox != null ? "on an enemy" : "on the ground")})");
         }
     }
 }

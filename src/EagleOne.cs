@@ -313,10 +313,10 @@ namespace HalJordanRoR2
             bool press = down && !lastDown;
             lastDown = down;
             bool toggle = RingConfig.EagleToggle.Value;
-            bool rePress = inputBank != null && inputBank.skill1.justPressed;
+            bool primaryPressed = inputBank != null && inputBank.skill1.justPressed;
             // In hold mode releasing the skill key throws; in toggle mode a second press throws.
             // Primary throws in both.
-            bool throwNow = armed.HasValue && (toggle ? (press || rePress) : !down || rePress);
+            bool throwNow = armed.HasValue && (toggle ? (press || primaryPressed) : !down || primaryPressed);
             // Backing out before a strike is armed, the same release or press closes the list
             // without a throw.
             bool cancel = !armed.HasValue && (toggle ? press : !down);

@@ -25,14 +25,14 @@ namespace HalJordanRoR2
         internal static void Takeoff(Vector3 foot)
         {
             // Ground the effect so the ring and dust sit on the floor and dust up from it.
-            const float groundHeight = 2f;
+            const float groundProbeDistance = 2f;
             // Cast from half a unit above the foot so a foot resting on or just inside the floor
             // still hits it; the ray reaches 2 units, so floor up to 1.5 units below the foot
             // counts.
             Vector3 from = foot + Vector3.up * 0.5f;
             // With no floor in reach, as in mid-air, the effects stay at the foot; on a hit they
             // are lifted 0.04 so the ring does not fight the floor surface for depth.
-            Vector3 shockPosition = Physics.Raycast(from, Vector3.down, out RaycastHit hit, groundHeight,
+            Vector3 shockPosition = Physics.Raycast(from, Vector3.down, out RaycastHit hit, groundProbeDistance,
                 LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 ? hit.point + Vector3.up * 0.04f : foot;
 

@@ -28,13 +28,13 @@ namespace HalJordanRoR2
             }
 
             // The clone is a separate prefab, so the original pod stays as it was.
-            GameObject body = PrefabAPI.InstantiateClone(original, "GreenLanternPod");
-            var recoloured = Recolor(body);
+            GameObject pod = PrefabAPI.InstantiateClone(original, "GreenLanternPod");
+            var recoloured = Recolor(pod);
             // Only the clone gets the fog.
-            body.AddComponent<PodGreenFog>();
+            pod.AddComponent<PodGreenFog>();
             Plugin.ModLogger.LogInfo(
                 $"Green Lantern pod from {original.name}: {recoloured.materials} materials, {recoloured.lights} lights and {recoloured.particleSystems} particle systems turned green.");
-            return body;
+            return pod;
         }
 
         // Every renderer, light and particle system under the pod turned green, with

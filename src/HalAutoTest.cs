@@ -895,23 +895,23 @@ namespace HalJordanRoR2
                 // each simulated in full, so one call can cost up to about 130,000 steps.
                 for (float pitch = low; pitch <= high; pitch += 0.25f)
                 {
-                    float miss = Mathf.Abs(Reach(pitch, out bool pitched) - distance);
+                    float miss = Mathf.Abs(Reach(pitch, out bool arcClear) - distance);
                     if (miss < bestMiss)
                     {
                         bestMiss = miss;
                         best = pitch;
-                        clear = pitched;
+                        clear = arcClear;
                     }
                 }
 
                 return best;
             }
 
-            float native = Solve(-30f, 44.75f, out bool nativeClear);
+            float flatPitch = Solve(-30f, 44.75f, out bool flatClear);
             // The flat arc is used when its best pitch is clear. Otherwise a high lob at 45° or
             // more is taken without checking that it is clear.
-            float aim = nativeClear ? native : Solve(45f, 80f, out _);
-            return Aim(aim);
+            float chosenPitch = flatClear ? flatPitch : Solve(45f, 80f, out _);
+            return Aim(chosenPitch);
         }
 
         private IEnumerator TapSpecial()
@@ -1026,12 +1026,12 @@ namespace HalJordanRoR2
             typeof(RingPowerController)
                 .GetProperty(nameof(RingPowerController.Willpower), System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 ?.SetValue(ring, 50f);
-            float power0 = ring.Power;
+            float powerBefore = ring.Power;
 
             ring.SpendPower(30f);
-            Log($"willpower: spend 30 with 50 willpower -> willpower {ring.Willpower:0.0}, power {power0:0.0}->{ring.Power:0.0}");
+            Log($"willpower: spend 30 with 50 willpower -> willpower {ring.Willpower:0.0}, power {powerBefore:0.0}->{ring.Power:0.0}");
             ring.SpendPower(40f);
-            Log($"willpower: spend 40 more -> willpower {ring.Willpower:0.0}, power {ring.Power:0.0} (expected 0 and {power0 - 20f:0.0})");
+            Log($"willpower: spend 40 more -> willpower {ring.Willpower:0.0}, power {ring.Power:0.0} (expected 0 and {powerBefore - 20f:0.0})");
 
             // Then idle past the fade delay to see willpower fade.
             typeof(RingPowerController)
@@ -1071,10 +1071,10 @@ namespace HalJordanRoR2
             UnityEngine.Object.Destroy(suitTarget);
 
             // The skin in use is logged.
-            ModelSkinController skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+            ModelSkinController skinController = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
             // A current index of -1 is clamped to 0 for the name, so a body with no chosen skin
             // shows its first skin.
-            Log($"suit: skin {skins?.currentSkinIndex} of {skins?.skins?.Length} ({(skins != null && skins.skins.Length > 0 ? skins.skins[Mathf.Max(0, skins.currentSkinIndex)].nameToken : "none")})");
+            Log($"suit: skin {skinController?.currentSkinIndex} of {skinController?.skins?.Length} ({(skinController != null && skinController.skins.Length > 0 ? skinController.skins[Mathf.Max(0, skinController.currentSkinIndex)].nameToken : "none")})");
 
             // Power is drained to show the civilian outfit, set to three percent, then refilled to
             // bring the suit back.
@@ -1183,8 +1183,8 @@ namespace HalJordanRoR2
             input.Jump = false;
             RingPowerController.DescendOverride = false;
             // Read just after the tap; it shows which body state the take-off entered.
-            EntityState haltest = EntityStateMachine.FindByCustomName(body.gameObject, "Body")?.state;
-            Log($"take-off: state {haltest?.GetType().Name}");
+            EntityState takeoffState = EntityStateMachine.FindByCustomName(body.gameObject, "Body")?.state;
+            Log($"take-off: state {takeoffState?.GetType().Name}");
             yield return new WaitForSeconds(0.08f);
             Shot("takeoff_kneel_shockwave");
             yield return new WaitForSeconds(0.2f);

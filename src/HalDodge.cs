@@ -123,8 +123,8 @@ namespace HalJordanRoR2
             if (Kind == DodgeKind.AirDash)
             {
                 // The sign of the dot with this vector (up × aim) picks which way the spin turns.
-                var aim = Vector3.Cross(Vector3.up, GetAimRay().direction);
-                GetComponent<HalMotion>()?.BarrelRoll(Vector3.Dot(Direction, aim));
+                var aimRight = Vector3.Cross(Vector3.up, GetAimRay().direction);
+                GetComponent<HalMotion>()?.BarrelRoll(Vector3.Dot(Direction, aimRight));
             }
             else
             {

@@ -55,11 +55,11 @@ namespace HalJordanRoR2
                     enabled = false;
                     return;
                 }
-                GenericSkill sv = body.skillLocator != null ? body.skillLocator.FindSkill("GreenLanternVoice") : null;
-                GenericSkill ss = body.skillLocator != null ? body.skillLocator.FindSkill("GreenLanternSoundSet") : null;
-                HalVoice.Enabled = sv != null && sv.skillDef == GreenLanternSkills.VoiceKyle;
+                GenericSkill voiceSkill = body.skillLocator != null ? body.skillLocator.FindSkill("GreenLanternVoice") : null;
+                GenericSkill soundSetSkill = body.skillLocator != null ? body.skillLocator.FindSkill("GreenLanternSoundSet") : null;
+                HalVoice.Enabled = voiceSkill != null && voiceSkill.skillDef == GreenLanternSkills.VoiceKyle;
                 HalVoice.Pack = HalVoice.Enabled ? "KyleChandler" : null;
-                RingAudio.CorpsSounds = ss != null && ss.skillDef == GreenLanternSkills.SoundsCorps;
+                RingAudio.CorpsSounds = soundSetSkill != null && soundSetSkill.skillDef == GreenLanternSkills.SoundsCorps;
                 // Starts from current health so the first frame is not read as a big hit.
                 lastHealth = health != null ? health.combinedHealth : 0f;
                 // Subscribed only for the local body, which is why OnDestroy unsubscribes only
@@ -83,14 +83,14 @@ namespace HalJordanRoR2
                     }
                     return;
                 }
-                float now = health.combinedHealth;
+                float currentHealth = health.combinedHealth;
                 // Compares the loss in a single frame, so a 12% chunk of 1000 total is 120 at
                 // once; slow bleeding never counts.
-                if (lastHealth - now > health.fullCombinedHealth * HurtFraction)
+                if (lastHealth - currentHealth > health.fullCombinedHealth * HurtFraction)
                 {
                     HalVoice.Play("Voice_Hurt", 0.75f, 5f);
                 }
-                lastHealth = now;
+                lastHealth = currentHealth;
             }
             if (freeflow != null)
             {

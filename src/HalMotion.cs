@@ -252,8 +252,8 @@ namespace HalJordanRoR2
                 // dive pitches the nose by about 45°, and in the remaining mode by 13.5°.
                 targetPitch = -(Mathf.Atan2(velocity.y, Mathf.Max(speed, 0.5f)) * Mathf.Rad2Deg) * divePitch
                             + Mathf.Clamp(forwardAcceleration * (flightMode == FlightMode.Fast ? 0.32f : 0.8f), -16f, 16f);
-                var turnRate = flightMode == FlightMode.Fast ? 0.18f : 0.13f;
-                targetRoll = Mathf.Clamp(yawRate * turnRate, -38f, 38f) + Mathf.Clamp(sideVelocity * 1.4f, -14f, 14f)
+                var yawBankGain = flightMode == FlightMode.Fast ? 0.18f : 0.13f;
+                targetRoll = Mathf.Clamp(yawRate * yawBankGain, -38f, 38f) + Mathf.Clamp(sideVelocity * 1.4f, -14f, 14f)
                            + Mathf.Clamp(sideAcceleration * 0.45f, -9f, 9f);
                 pitchFrequency = 2f;
                 pitchDamping = 0.86f;
@@ -287,12 +287,12 @@ namespace HalJordanRoR2
             var limbsActive = flying || !grounded;
             // On the ground the leg targets are multiplied to zero, so the legs only return to
             // rest.
-            var limbRate = limbsActive ? 1f : 0f;
-            var limbStrength = limbsActive ? 1f : 0.25f;
-            legBack.Step(Mathf.Clamp((forwardAcceleration * 0.45f - pitch.Velocity * 0.035f) * limbRate, -9f, 9f), 3.2f, 0.85f, dt);
-            legSide.Step(Mathf.Clamp((-sideAcceleration * 0.4f + roll.Velocity * 0.025f) * limbRate, -8f, 8f), 3.2f, 0.85f, dt);
-            armBack.Step(Mathf.Clamp((forwardAcceleration * 0.28f - pitch.Velocity * 0.025f) * limbStrength, -7f, 7f), 3.4f, 0.86f, dt);
-            armSide.Step(Mathf.Clamp((-sideAcceleration * 0.25f + roll.Velocity * 0.015f) * limbStrength, -6f, 6f), 3.4f, 0.86f, dt);
+            var legScale = limbsActive ? 1f : 0f;
+            var armScale = limbsActive ? 1f : 0.25f;
+            legBack.Step(Mathf.Clamp((forwardAcceleration * 0.45f - pitch.Velocity * 0.035f) * legScale, -9f, 9f), 3.2f, 0.85f, dt);
+            legSide.Step(Mathf.Clamp((-sideAcceleration * 0.4f + roll.Velocity * 0.025f) * legScale, -8f, 8f), 3.2f, 0.85f, dt);
+            armBack.Step(Mathf.Clamp((forwardAcceleration * 0.28f - pitch.Velocity * 0.025f) * armScale, -7f, 7f), 3.4f, 0.86f, dt);
+            armSide.Step(Mathf.Clamp((-sideAcceleration * 0.25f + roll.Velocity * 0.015f) * armScale, -6f, 6f), 3.4f, 0.86f, dt);
 
             // The dip fires only on the frame the body becomes grounded, and only when flight did
             // not bring it down. A landing at 19 u/s or faster hits the 0.95 cap.
@@ -322,8 +322,8 @@ namespace HalJordanRoR2
             var aimHorizontal = Vector3.ProjectOnPlane(aimDirection, Vector3.up);
             // This is the aim's right-hand side, the same axis the air dash uses to pick its spin
             // direction.
-            var facing = aimHorizontal.sqrMagnitude > 0.001f ? Vector3.Cross(Vector3.up, aimHorizontal.normalized) : right;
-            UpdateBarrelRoll(flying, speed, Vector3.Dot(velocity, facing), dt);
+            var aimRight = horizontalAim.sqrMagnitude > 0.001f ? Vector3.Cross(Vector3.up, horizontalAim.normalized) : right;
+            UpdateBarrelRoll(flying, speed, Vector3.Dot(velocity, aimRight), dt);
 
             // Down and settled - nothing left to write.
             if (!alive && Mathf.Abs(pitch.Value) + Mathf.Abs(roll.Value) < MaxDelta)
@@ -379,28 +379,28 @@ namespace HalJordanRoR2
             spine.rotation = Quaternion.AngleAxis(-dip.Value * 70f, right) * spine.rotation;
 
             // Limbs tuck in while the body spins fast, but not while braced.
-            var extension = braced ? 0f : Mathf.Clamp01(Mathf.Abs(spin.Velocity) / 700f);
+            var tuck = braced ? 0f : Mathf.Clamp01(Mathf.Abs(spin.Velocity) / 700f);
             var limbScale = limbWeight.Value;
             for (var side = 0; side < 2; side++)
             {
                 var thigh = thighs[side];
                 // The roll axis is built from the thigh-to-calf direction, so a leg swinging
                 // sideways keeps to the plane it was posed in.
-                var shin = (calves[side].position - thigh.position).normalized;
-                var rollAxis = Vector3.Cross(right, shin);
-                thigh.rotation = Quaternion.AngleAxis(legBack.Value * limbScale - extension * 45f, right)
+                var thighDirection = (calves[side].position - thigh.position).normalized;
+                var rollAxis = Vector3.Cross(right, thighDirection);
+                thigh.rotation = Quaternion.AngleAxis(legBack.Value * limbScale - tuck * 45f, right)
                                * Quaternion.AngleAxis(legSide.Value * limbScale * (side == 0 ? 1f : 0.85f), rollAxis)
                                * thigh.rotation;
                 // Knees bend with the tuck.
-                calves[side].rotation = Quaternion.AngleAxis(extension * 65f, right) * calves[side].rotation;
+                calves[side].rotation = Quaternion.AngleAxis(tuck * 65f, right) * calves[side].rotation;
 
                 var upperArm = upperArms[side];
-                var forearm = (forearms[side].position - upperArm.position).normalized;
-                var armRollAxis = Vector3.Cross(right, forearm);
+                var upperArmDirection = (forearms[side].position - upperArm.position).normalized;
+                var armRollAxis = Vector3.Cross(right, upperArmDirection);
                 // Arms swing out to either side with the tuck.
                 var armSign = side == 0 ? -1f : 1f;
                 upperArm.rotation = Quaternion.AngleAxis(armBack.Value * limbScale, right)
-                                  * Quaternion.AngleAxis(armSide.Value * limbScale + extension * 35f * armSign, armRollAxis)
+                                  * Quaternion.AngleAxis(armSide.Value * limbScale + tuck * 35f * armSign, armRollAxis)
                                   * upperArm.rotation;
             }
 
@@ -411,9 +411,9 @@ namespace HalJordanRoR2
             {
                 // The glance weight is 1 with no clip on top, 0.45 under a gesture and 0.3 under a
                 // full-body clip.
-                var riseUp = flying ? 0.6f : 1f;
+                var glancePitchScale = flying ? 0.6f : 1f;
                 var headYaw = aimYaw.Value * glance;
-                var headPitch = aimPitch.Value * glance * riseUp;
+                var headPitch = aimPitch.Value * glance * glancePitchScale;
                 spine.rotation = Quaternion.AngleAxis(headYaw * 0.15f, up) * Quaternion.AngleAxis(-headPitch * 0.1f, right)
                                * spine.rotation;
                 spine1.rotation = Quaternion.AngleAxis(headYaw * 0.25f, up) * Quaternion.AngleAxis(-headPitch * 0.2f, right)

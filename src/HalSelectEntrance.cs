@@ -21,7 +21,7 @@ namespace HalJordanRoR2
         /// Multiplies the existing scale of SpawnFX and LoopFX, so 0.2 gives a fifth of Acrid's
         /// size.
         /// </summary>
-        private const float BlastShape = 0.2f;  // scale of the spawn and loop effects
+        private const float BlastScale = 0.2f;  // scale of the spawn and loop effects
         private const float BlastSpeed = 0.4f;
         private const float BlastSize = 0.5f;
         /// <summary>
@@ -77,7 +77,7 @@ namespace HalJordanRoR2
             {
                 if (t.name == "SpawnFX" || t.name == "LoopFX")
                 {
-                    t.localScale *= BlastShape;
+                    t.localScale *= BlastScale;
                 }
                 else if (t.name == "FloorMesh" || t.name == "Billboard, Directional")
                 {
@@ -350,28 +350,28 @@ namespace HalJordanRoR2
                 return;
             }
             // Dark, flare, hold, and out again - flicker while the ring is on.
-            float l;
+            float level;
             if (age < FlareIn || age > FlareGone)
             {
-                l = 0f;
+                level = 0f;
             }
             else if (age < FlarePeak)
             {
-                l = Mathf.SmoothStep(0f, 1f, (age - FlareIn) / (FlarePeak - FlareIn));
+                level = Mathf.SmoothStep(0f, 1f, (age - FlareIn) / (FlarePeak - FlareIn));
             }
             else if (age < FlareOut)
             {
                 // Starts at 1.0 and settles to 0.75 with a small ±0.05 flicker. At FlareOut the
                 // value is about 0.8, which the fade starts from.
-                l = 0.75f + 0.25f * Mathf.Exp(-(age - FlarePeak) * 3f) + 0.05f * Mathf.Sin(age * 23f);
+                level = 0.75f + 0.25f * Mathf.Exp(-(age - FlarePeak) * 3f) + 0.05f * Mathf.Sin(age * 23f);
             }
             else
             {
-                l = 0.8f * (1f - Mathf.SmoothStep(0f, 1f, (age - FlareOut) / (FlareGone - FlareOut)));
+                level = 0.8f * (1f - Mathf.SmoothStep(0f, 1f, (age - FlareOut) / (FlareGone - FlareOut)));
             }
-            flare.intensity = FlareIntensity * l;
+            flare.intensity = FlareIntensity * level;
             // Switches the light off outright when it is effectively dark.
-            flare.enabled = l > 0.001f;
+            flare.enabled = level > 0.001f;
         }
 
         private void Land()
@@ -450,10 +450,10 @@ namespace HalJordanRoR2
                 {
                     return null;
                 }
-                uint v = loadout.bodyLoadoutManager.GetSkillVariant(bi, idx);
+                uint variantIndex = loadout.bodyLoadoutManager.GetSkillVariant(bi, idx);
                 SkillFamily.Variant[] variants = slots[idx].skillFamily.variants;
                 // Guards against a stored variant index past the end of the family.
-                return v < variants.Length ? variants[(int)v].skillDef : null;
+                return variantIndex < variants.Length ? variants[(int)variantIndex].skillDef : null;
             }
             catch (Exception)
             {

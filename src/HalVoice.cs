@@ -75,13 +75,13 @@ namespace HalJordanRoR2
             LastPlayed[group] = now;
             // Qualified names with a colon record timing only; plain group names are prefixed with
             // the pack before playing, and nothing plays when there is no pack.
-            string dir = group.Contains(":") ? null : GroupFor(group);
-            if (dir != null && RingAudio.HasNamed(dir))
+            string packGroup = group.Contains(":") ? null : GroupFor(group);
+            if (packGroup != null && RingAudio.HasNamed(packGroup))
             {
-                RingAudio.PlayNamed(dir, RingConfig.VoiceVolume.Value);
+                RingAudio.PlayNamed(packGroup, RingConfig.VoiceVolume.Value);
                 if (HalAutoTest.Running)
                 {
-                    Plugin.ModLogger.LogInfo($"HALTEST voice line {dir}");
+                    Plugin.ModLogger.LogInfo($"HALTEST voice line {packGroup}");
                 }
             }
         }

@@ -428,10 +428,10 @@ namespace HalJordanRoR2
             float channel = channelConVar != null ? GameVolume(channelConVar) : 1f;
             // The result is on MCI's 0-1000 scale. For example, volume 0.8 with master at 50 and
             // the channel at 100 gives 0.8 × 0.5 × 1 × 1000 = 400.
-            int clamped = Mathf.RoundToInt(Mathf.Clamp01(volume) * GameVolume("volume_master") * channel * 1000f);
-            if (LastVolume.TryGetValue(alias, out int previous) && previous == clamped) return;
-            LastVolume[alias] = clamped;
-            Send($"setaudio {alias} volume to {clamped}", logErrors: false);
+            int mciVolume = Mathf.RoundToInt(Mathf.Clamp01(volume) * GameVolume("volume_master") * channel * 1000f);
+            if (LastVolume.TryGetValue(alias, out int previous) && previous == mciVolume) return;
+            LastVolume[alias] = mciVolume;
+            Send($"setaudio {alias} volume to {mciVolume}", logErrors: false);
         }
 
         /// <summary>A game volume ConVar as a 0-1 fraction; absent or unreadable reads as full volume.</summary>

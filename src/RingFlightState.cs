@@ -51,9 +51,9 @@ namespace HalJordanRoR2
                 if (isAuthority)
                 {
                     characterMotor.Motor.ForceUnground(0.1f);
-                    Vector3 self = characterMotor.velocity;
-                    self.y = Mathf.Max(self.y, 4f);
-                    characterMotor.velocity = self;
+                    Vector3 velocity = characterMotor.velocity;
+                    velocity.y = Mathf.Max(velocity.y, 4f);
+                    characterMotor.velocity = velocity;
                 }
             }
             if (isAuthority && characterBody.isPlayerControlled && CarryVertical <= 0f)
@@ -143,11 +143,11 @@ namespace HalJordanRoR2
             Vector3 velocity = desired * speed + Vector3.up * (vertical * RingConfig.VerticalFlightSpeed.Value);
             if (fixedAge < CarryVertical)
                 velocity.y = Mathf.Max(velocity.y, characterMotor.velocity.y);
-            float delta = RingConfig.FlightAcceleration.Value * (boosting ? 4f : fast ? 0.8f : 1f);
+            float acceleration = RingConfig.FlightAcceleration.Value * (boosting ? 4f : fast ? 0.8f : 1f);
             // Setting velocity is intentional: this state replaces grounded air control,
             // while the motor still owns collision and terrain contact resolution.
             characterMotor.velocity = Vector3.MoveTowards(
-                characterMotor.velocity, velocity, delta * GetDeltaTime());
+                characterMotor.velocity, velocity, acceleration * GetDeltaTime());
             characterMotor.moveDirection = velocity / Mathf.Max(characterBody.moveSpeed, 0.01f);
             Vector3 lateral = Vector3.ProjectOnPlane(characterMotor.velocity, Vector3.up);
             FlightMode previous = mode;
@@ -194,12 +194,12 @@ namespace HalJordanRoR2
                 "Dodge.playbackRate", BoostClip, 0f);
 
             // Brace through the boost and roll toward the side he was drifting.
-            Vector3 up = Vector3.Cross(Vector3.up, inputBank.aimDirection).normalized;
+            Vector3 right = Vector3.Cross(Vector3.up, inputBank.aimDirection).normalized;
             HalMotion motion = GetComponent<HalMotion>();
             if (motion != null)
             {
                 motion.Brace(RingConfig.BoostDuration.Value + 0.6f);
-                motion.BarrelRoll(Vector3.Dot(was, up) >= 0f ? 1f : -1f);
+                motion.BarrelRoll(Vector3.Dot(was, right) >= 0f ? 1f : -1f);
             }
             FlightFx.SonicBoom(characterBody, dir);
             // Falls back to the eagle sound when the jet sound is missing.

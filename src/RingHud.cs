@@ -405,10 +405,10 @@ namespace HalJordanRoR2
                 bool matching = eagle.Available(stratagem.Strike) && EagleOne.Matches(stratagem, eagle.Entered);
 
                 // Strikes that can't be keyed right now render dim.
-                float now = armed || matching ? 1f : 0.32f;
+                float brightness = armed || matching ? 1f : 0.32f;
 
                 Rect row = new Rect(x, y, rowWidth, rowHeight - 4f * scale);
-                Fill(row, new Color(0f, 0.04f, 0.012f, 0.78f * (0.5f + 0.5f * now)));
+                Fill(row, new Color(0f, 0.04f, 0.012f, 0.78f * (0.5f + 0.5f * brightness)));
                 Fill(new Rect(row.x, row.y, 4f * scale, row.height), WithAlpha(armed ? BrightGreen : Green, matching ? 0.95f : 0.25f));
                 if (armed)
                 {
@@ -418,14 +418,14 @@ namespace HalJordanRoR2
                 // The name left, the uses left on the right, then the code's arrows.
                 Lettering(new Rect(row.x + 12f * scale, row.y + 1f * scale, 300f * scale, 24f * scale),
                     stratagem.Name.ToUpperInvariant(), numberStyle,
-                    WithAlpha(matching ? new Color(0.85f, 1f, 0.88f, 1f) : new Color(0.6f, 0.68f, 0.62f, 1f), now), 0.12f, scale);
+                    WithAlpha(matching ? new Color(0.85f, 1f, 0.88f, 1f) : new Color(0.6f, 0.68f, 0.62f, 1f), brightness), 0.12f, scale);
                 // The Rearm entry has no uses count, so its row shows no "x" figure.
                 if (stratagem.Strike != EagleStrike.Rearm)
                 {
                     string count = "x" + eagle.UsesLeft(stratagem.Strike);
                     Vector2 countSize = numberStyle.CalcSize(new GUIContent(count));
                     Lettering(new Rect(row.xMax - countSize.x - 12f * scale, row.y + 1f * scale, countSize.x + 8f * scale, 24f * scale),
-                        count, numberStyle, WithAlpha(eagle.UsesLeft(stratagem.Strike) > 0 ? Green : Amber, now), 0.12f, scale);
+                        count, numberStyle, WithAlpha(eagle.UsesLeft(stratagem.Strike) > 0 ? Green : Amber, brightness), 0.12f, scale);
                 }
                 float arrowSize = 17f * scale;
                 for (int i = 0; i < stratagem.Code.Length; i++)
@@ -435,7 +435,7 @@ namespace HalJordanRoR2
                     bool keyed = matching && i < eagle.Entered.Count;
                     Color colour = armed || keyed ? BrightGreen : matching ? new Color(0.45f, 0.7f, 0.5f, 1f) : new Color(0.4f, 0.45f, 0.42f, 1f);
                     Vector2 centre = new Vector2(row.x + 22f * scale + i * (arrowSize + 6f * scale), row.y + 34f * scale);
-                    DrawArrow(stratagem.Code[i], centre, arrowSize, WithAlpha(colour, now));
+                    DrawArrow(stratagem.Code[i], centre, arrowSize, WithAlpha(colour, brightness));
                 }
 
                 y += rowHeight;

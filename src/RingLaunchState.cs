@@ -25,9 +25,9 @@ namespace HalJordanRoR2
                 characterMotor.velocity = Vector3.zero;
             if (characterDirection != null && inputBank != null)
             {
-                Vector3 h = Vector3.ProjectOnPlane(inputBank.aimDirection, Vector3.up);
-                if (h.sqrMagnitude > 0.0001f)
-                    characterDirection.forward = h.normalized;
+                Vector3 horizontalAim = Vector3.ProjectOnPlane(inputBank.aimDirection, Vector3.up);
+                if (horizontalAim.sqrMagnitude > 0.0001f)
+                    characterDirection.forward = horizontalAim.normalized;
             }
         }
 

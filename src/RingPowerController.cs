@@ -341,9 +341,9 @@ namespace HalJordanRoR2
 
         private void Spend(float amount)
         {
-            float fromRuby = Mathf.Min(Willpower, amount);
-            Willpower -= fromRuby;
-            Power = Mathf.Max(0f, Power - (amount - fromRuby));
+            float fromWillpower = Mathf.Min(Willpower, amount);
+            Willpower -= fromWillpower;
+            Power = Mathf.Max(0f, Power - (amount - fromWillpower));
         }
 
         // A quick descend tap during flight.

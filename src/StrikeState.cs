@@ -68,7 +68,7 @@ namespace HalJordanRoR2
             HalAutoTest.Trace($"strike step {step} counter={counter} running={running} " +
                               $"sinceSprint={(freeflow != null ? Time.time - freeflow.LastSprintTime : -1f):0.00} " +
                               $"grounded={characterMotor?.isGrounded}");
-            ring = CombatHelpers.FindChild(this, Anchors[step]);
+            anchor = CombatHelpers.FindChild(this, Anchors[step]);
             StartAimMode(2f);
 
             // Only the authority picks a target. On other peers lunging stays false, so they go
@@ -187,7 +187,7 @@ namespace HalJordanRoR2
 
         protected FreeflowController freeflow;
         protected Animator animator;
-        private Transform ring;
+        private Transform anchor;
         private StrikeLibrary.Variant variant;
         private HurtBox target;
         protected int step;
@@ -218,7 +218,7 @@ namespace HalJordanRoR2
                 characterMotor.velocity += Vector3.ProjectOnPlane(StrikeDirection(), Vector3.up).normalized * RunningPush;
             if (variant != null)
             {
-                ring = CombatHelpers.FindChild(this, variant.Anchor);
+                anchor = CombatHelpers.FindChild(this, variant.Anchor);
                 string layer = upperBody && !variant.IsKick ? "Gesture, Override" : "FullBody, Override";
                 // The full-body override is cleared first so an upper-body gesture does not play
                 // over a leftover full-body pose.
@@ -230,12 +230,12 @@ namespace HalJordanRoR2
                 PlayCrossfade("FullBody, Override", Animations[step], "Strike.playbackRate", duration, StrikeCrossfade);
             }
             HalAutoTest.Trace($"strike variant {variant?.State ?? Animations[step]} (step {step})");
-            // Kicks form no construct. The ring anchor from the variant is used only for the kick
+            // Kicks form no construct. The anchor from the variant is used only for the kick
             // burst in Hit.
             if (variant == null || !variant.IsKick)
             {
                 var kind = KindFor(step, variant);
-                ConstructEffects.SpawnConstruct(kind, ring, StrikeDirection(), duration * 0.9f,
+                ConstructEffects.SpawnConstruct(kind, anchor, StrikeDirection(), duration * 0.9f,
                                                 step == 5 ? 1.3f : 1.1f);
                 OnConstructFormed(kind);
             }
@@ -276,8 +276,8 @@ namespace HalJordanRoR2
             ConstructEffects.SpawnBurst(center, step == 5 ? 2.4f : 1.4f, 0.28f);
             GetComponent<HalMotion>()?.Punch(step == 5 ? 1.6f : 1f);
 
-            if (variant != null && variant.IsKick && ring != null)
-                ConstructEffects.SpawnBurst(ring.position, 1.8f, 0.3f);
+            if (variant != null && variant.IsKick && anchor != null)
+                ConstructEffects.SpawnBurst(anchor.position, 1.8f, 0.3f);
 
             if (!isAuthority) return;
             // Damage is damageStat × step coefficient × config multiplier × freeflow multiplier ×
