@@ -99,7 +99,7 @@ namespace HalJordanRoR2
             var step = speed * dt;
             var origin = transform.position + Vector3.up * 0.8f;
             // The cast hits level geometry and precise enemy hurtboxes.
-            var mask = (int)LayerIndex.world.mask | (int)LayerIndex.entityPrecise.mask;
+            var mask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
             // The sweep reaches 2.2 m past this frame's step, so at 44 m/s the car does not tunnel
             // through thin targets.
             foreach (var hit in Physics.SphereCastAll(origin, HitRadius, direction, step + 2.2f, mask, QueryTriggerInteraction.Ignore))

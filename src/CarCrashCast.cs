@@ -181,7 +181,7 @@ namespace HalJordanRoR2
             // 15 m/s, so it never stays parked at the seat.
             if (!bailed && car != null) car.Release(direction, Mathf.Max(speed, 15f), target);
             if (!rolled || bailAge < AfterBail)
-                PlayCrossfade("FullBody, Override", "BufferEmpty", SeatForward);
+                PlayCrossfade("FullBody, Override", "BufferEmpty", 0.2f);
             base.OnExit();
         }
 

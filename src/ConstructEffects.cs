@@ -495,7 +495,7 @@ namespace HalJordanRoR2
                 bonusForce = force,
                 crit = owner.RollCrit(),
                 procCoefficient = procCoefficient,
-                damageType = (DamageTypeCombo)type,
+                damageType = type,
                 attackerFiltering = AttackerFiltering.NeverHitSelf,
                 damageColorIndex = DamageColorIndex.Default,
             }.Fire();

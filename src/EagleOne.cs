@@ -121,7 +121,7 @@ namespace HalJordanRoR2
 
         internal void StartRearm()
         {
-            rearmUntil = Time.time + 12f;
+            rearmUntil = Time.time + EagleStratagems.RearmSeconds;
             Plugin.ModLogger.LogInfo("Eagle-1 rearming.");
         }
 
@@ -336,7 +336,7 @@ namespace HalJordanRoR2
                 {
                     Strike = armed.Value,
                     Origin = origin,
-                    Velocity = aim.direction * 32f + Vector3.up * 5f,
+                    Velocity = aim.direction * EagleStratagems.ThrowSpeed + Vector3.up * 5f,
                     Seed = Random.Range(1, int.MaxValue)
                 });
             }

@@ -96,7 +96,7 @@ namespace HalJordanRoR2 {
             }
             CorpsDamage.Sound(owner, "Eagle_Boom", RingConfig.BlastVolume.Value);
             CorpsDamage.Sound(owner, "Eagle_Rearm", RingConfig.BlastVolume.Value);
-            HalVoice.Play("Voice_Aggro", 0.5f, PassHeight);
+            HalVoice.Play("Voice_Aggro", 0.5f, 10f);
         }
 
         private void At(float time, Action action) {
@@ -192,8 +192,8 @@ namespace HalJordanRoR2 {
                     Drop(OverTarget - 0.05f, point, 0.55f, 0.6f, () => {
                         ConstructEffects.SpawnBurst(point, 5f, 0.35f);
                         CorpsDamage.Sound(owner, "Eagle_Gas", RingConfig.BlastVolume.Value);
-                        // The gas zone lasts PassHeight seconds, 10.
-                        EagleZone.Spawn(owner, authority, EagleZone.Kind.Gas, point, 8f, PassHeight);
+                        // The gas zone lasts 10 seconds.
+                        EagleZone.Spawn(owner, authority, EagleZone.Kind.Gas, point, 8f, 10f);
                     });
                     break;
                 }
@@ -291,8 +291,7 @@ namespace HalJordanRoR2 {
         private void Rocket(int shot) {
             // Aims again at fire time, so each rocket takes whichever enemy is healthiest at that
             // moment.
-            Vector3? aimPoint = BiggestEnemyNear(target, 14f);
-            Vector3 point = aimPoint ?? GroundAt(target);
+            Vector3 point = BiggestEnemyNear(target, 14f) ?? GroundAt(target);
             // Even and odd shots leave from opposite sides, 1.2 units from the centreline.
             Vector3 muzzle = JetPosition(age) - Vector3.up * 0.8f + side * (shot % 2 == 0 ? 1.2f : -1.2f);
             PlaySound("Eagle_Rocket", 0.9f);

@@ -26,7 +26,7 @@ namespace HalJordanRoR2
                 return;
             }
             GetComponent<EagleOne>()?.Spend(Strike);
-            GetComponent<RingPowerController>()?.SpendPower(10f);
+            GetComponent<RingPowerController>()?.SpendPower(EagleStratagems.CallCost);
             if (characterBody.isPlayerControlled)
             {
                 RingAudio.PlaySwing();

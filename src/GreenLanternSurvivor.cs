@@ -168,15 +168,14 @@ internal static class GreenLanternSurvivor
     {
         Renderer bodyRenderer = FindRenderer(model, BodyName);
         Renderer auraRenderer = FindRenderer(model, "GreenLanternAura");
-        Material sourceMaterial = bodyRenderer.sharedMaterial;
-        Material material = Plugin.ToHopooMaterial(sourceMaterial, 1.6f);
+        Material material = Plugin.ToHopooMaterial(bodyRenderer.sharedMaterial, 1.6f);
         bodyRenderer.sharedMaterial = material;
 
         Transform lantern = model.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "GreenLanternBattery");
         if (lantern != null)
         {
             // The battery's materials get a stronger factor, 2.5, than the body's 1.6.
-            var lanternRenderer = (MeshRenderer)lantern.GetComponentInChildren<MeshRenderer>(true);
+            var lanternRenderer = lantern.GetComponentInChildren<MeshRenderer>(true);
             lanternRenderer.sharedMaterials = lanternRenderer.sharedMaterials.Select(m => Plugin.ToHopooMaterial(m, 2.5f)).ToArray();
         }
 

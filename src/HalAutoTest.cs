@@ -724,7 +724,7 @@ namespace HalJordanRoR2
             EagleOne eagle = body.GetComponent<EagleOne>();
             special.SetSkillOverride(this, GreenLanternSkills.EagleCall, GenericSkill.SkillOverridePriority.Replacement);
             yield return new WaitForSeconds(0.3f);
-            Log($"eagle: gravity {Physics.gravity.y:0.0} m/s², throw speed {32f} m/s");
+            Log($"eagle: gravity {Physics.gravity.y:0.0} m/s², throw speed {EagleStratagems.ThrowSpeed} m/s");
 
             List<CharacterMaster> enemies = null;
             // Rearm is a code rather than a strike, and it is tested apart at the end.
@@ -854,7 +854,7 @@ namespace HalJordanRoR2
                 clear = true;
                 // These constants (32 m/s throw and a 5 m/s kick) must match the thrown beacon's
                 // launch, or the solved aim will miss.
-                Vector3 velocity = Aim(pitch) * 32f + Vector3.up * 5f;
+                Vector3 velocity = Aim(pitch) * EagleStratagems.ThrowSpeed + Vector3.up * 5f;
                 Vector3 position = from;
                 // Integrated in 20 ms steps for up to 300 steps, 6 s of flight. A ball that never
                 // comes down to the target's height reports float.MaxValue and so is never the

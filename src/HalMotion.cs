@@ -319,14 +319,13 @@ namespace HalJordanRoR2
             aimWeight.Step(!alive || charging ? 0f : fullBodyActive ? 0.3f : gestureActive ? 0.45f : 1f, 3f, 1f, dt);
 
             // Barrel roll: sideways speed measured across the aim heading.
-            var aimHorizontal = Vector3.ProjectOnPlane(aimDirection, Vector3.up);
             // This is the aim's right-hand side, the same axis the air dash uses to pick its spin
             // direction.
             var aimRight = horizontalAim.sqrMagnitude > 0.001f ? Vector3.Cross(Vector3.up, horizontalAim.normalized) : right;
             UpdateBarrelRoll(flying, speed, Vector3.Dot(velocity, aimRight), dt);
 
             // Down and settled - nothing left to write.
-            if (!alive && Mathf.Abs(pitch.Value) + Mathf.Abs(roll.Value) < MaxDelta)
+            if (!alive && Mathf.Abs(pitch.Value) + Mathf.Abs(roll.Value) < 0.05f)
             {
                 return;
             }

@@ -30,8 +30,7 @@ namespace HalJordanRoR2
         {
             if (animator == null || animator.runtimeAnimatorController == null)
                 return false;
-            var parameters = animator.parameters;
-            foreach (var parameter in parameters)
+            foreach (var parameter in animator.parameters)
                 if (parameter.nameHash == hash)
                     return true;
             return false;

@@ -221,7 +221,7 @@ namespace HalJordanRoR2
 
             // Willpower's percentage, at the right end of its segments.
             string will = "WILL " + Mathf.CeilToInt(state.Willpower * 100f) + "%";
-            Color willColour = state.Willpower > 0f ? new Color(0.75f, 1f, 0.8f) : new Color(0.45f, 0.6f, 0.48f, 0.8f);
+            Color willColour = state.Willpower > 0f ? BrightGreen : new Color(0.45f, 0.6f, 0.48f, 0.8f);
             Lettering(new Rect(barX + barWidth + 8f * scale, willY - 9f * scale, 140f * scale, 26f * scale),
                 will, numberStyle, willColour, 0.14f, scale);
 

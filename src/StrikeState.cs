@@ -134,7 +134,7 @@ namespace HalJordanRoR2
             if (freeflow != null) freeflow.OverridingMovement = false;
             // This covers leaving during a lunge, before any strike animation played. It fades the
             // full-body override back to empty.
-            if (!striking) PlayCrossfade("FullBody, Override", "BufferEmpty", RunningWindow);
+            if (!striking) PlayCrossfade("FullBody, Override", "BufferEmpty", 0.2f);
             base.OnExit();
         }
 
@@ -442,7 +442,7 @@ namespace HalJordanRoR2
             Vector3 pos = characterBody.footPosition;
             ConstructEffects.SpawnBurst(pos, 7f, 0.4f);
             ShakeEmitter.CreateSimpleShakeEmitter(pos, new Wave { amplitude = 0.6f, frequency = 20f },
-                                                  0.35f, MaxBonusMetres, true);
+                                                  0.35f, 30f, true);
             GetComponent<HalMotion>()?.Punch(1.8f);
             if (characterBody.isPlayerControlled) RingAudio.PlaySlam();
             // The fired blast's result feeds stance build-up of 6 per target.

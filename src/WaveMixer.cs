@@ -119,7 +119,7 @@ namespace HalJordanRoR2
                 Marshal.WriteInt32(Headers[i], IntPtr.Size, FramesPerBuffer * 4);
                 waveOutPrepareHeader(device, Headers[i], HeaderSize);
                 // Marks every buffer as done so Run fills and queues all of them at once.
-                Marshal.WriteInt32(Headers[i], FlagsOffset, Marshal.ReadInt32(Headers[i], FlagsOffset) | 1);
+                Marshal.WriteInt32(Headers[i], FlagsOffset, Marshal.ReadInt32(Headers[i], FlagsOffset) | WhdrDone);
             }
             running = true;
             // Highest priority because a late buffer silences every sound together.
@@ -336,7 +336,7 @@ namespace HalJordanRoR2
             {
                 IntPtr header = Headers[next];
                 // Set by the driver once the buffer has been played.
-                if ((Marshal.ReadInt32(header, FlagsOffset) & 1) == 0)
+                if ((Marshal.ReadInt32(header, FlagsOffset) & WhdrDone) == 0)
                 {
                     // The timeout covers a missed signal and lets running be checked again.
                     WaitForSingleObject(bufferEvent, 20);
@@ -346,7 +346,7 @@ namespace HalJordanRoR2
                 Marshal.Copy(Pcm, 0, Data[next], Pcm.Length);
                 // Clears done before queueing, so this buffer is not refilled until the driver
                 // hands it back.
-                Marshal.WriteInt32(header, FlagsOffset, Marshal.ReadInt32(header, FlagsOffset) & ~1);
+                Marshal.WriteInt32(header, FlagsOffset, Marshal.ReadInt32(header, FlagsOffset) & ~WhdrDone);
                 int result = waveOutWrite(device, header, HeaderSize);
                 if (result != 0)
                 {
